@@ -52,7 +52,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <param name="platId">应用平台标识|length|</param>
         /// <param name="netType">网络环境类型类型|length|大于0的整数</param>
         /// <returns>平台基础设置</returns>
-        public PlatSetting GetPlatSetting(int platId, int? netType)
+        public PlatSetting GetPlatSetting(int platId, int? netType = null)
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
            
@@ -298,7 +298,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <param name="serviceId">服务标识</param>
         /// <param name="netType">网络环境标志</param>
         /// <returns></returns>
-        public ServiceStore GetServiceStore(int platId, string serviceId, int? netType)
+        public ServiceStore GetServiceStore(int platId, string serviceId, int? netType = null)
         {
             ArgumentHelper.AssertNotEmpty(serviceId, "serviceId");
 
@@ -367,7 +367,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <param name="serviceId">服务标识</param>
         /// <param name="netType">网络类型id</param>
         /// <returns></returns>
-        public List<RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType)
+        public List<RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType = null)
         {
             ArgumentHelper.AssertNotEmpty(serviceId, "serviceId");
             return Persistence.RelComputerServiceDao.GetRelComputerServiceByServiceId(platId, serviceId, netType);

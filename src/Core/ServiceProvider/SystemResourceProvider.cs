@@ -10,7 +10,6 @@ using VALRELIO.Services.AccessGate.ServiceImp.Persistence;
 using VALRELIO.Services.AccessGate.Common.SysConfig;
 using VALRELIO.Services.AccessGate.Common.SysConfig.ConfigValue;
 using VALRELIO.Services.AccessGate.ServiceInterface.Exceptions;
-using VALRELIO.Services.AccessGate.Common.Aop.AopProxy;
 using VALRELIO.Services.AccessGate.Common.MemoryMappedFileService;
 using VALRELIO.Services.GSqlWraper;
 

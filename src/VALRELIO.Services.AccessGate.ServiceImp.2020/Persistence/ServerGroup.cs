@@ -59,7 +59,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     a.AddWithValue(":F_PLAT_ID", platId);
                     a.AddWithValue(":F_GROUP_ID", groupId);
                 },
-                dataSourceKey: Utility.GetDataSourceKey(platId));
+                dataSourceName: Utility.GetDataSourceKey(platId));
 
             CacheManager<ServerGroup>.Instance.Set(key, t);
             return t;
@@ -82,7 +82,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             t = LiteDB.ExecuteAndGetInstanceList<ServerGroup>(
                 "SELECT * FROM T_TPM_SERVER_GROUP WHERE F_PLAT_ID=:F_PLAT_ID",
                 OnRecordMapper,
-                a => a.AddWithValue("F_PLAT_ID", platId), dataSourceKey: Utility.GetDataSourceKey(platId));
+                a => a.AddWithValue("F_PLAT_ID", platId), dataSourceName: Utility.GetDataSourceKey(platId));
 
             t.ForEach(a => { a.ServiceComputer = GetServerGroup(platId, a.GroupId).ServiceComputer; });
             CacheManager<List<ServerGroup>>.Instance.Set(key, t);
@@ -101,7 +101,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     a.AddWithValue("F_DESCRIPTION", group.Description);
                     a.AddWithValue("F_GROUP_NAME", group.GroupName);
                     a.AddWithValue("F_PLAT_ID", platId);
-                }, dataSourceKey: Utility.GetDataSourceKey(platId)) > 0;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) > 0;
         }
 
         public static bool ModifyServerGroup(int platId, ServerGroup group)
@@ -113,7 +113,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     a.AddWithValue("F_GROUP_ID", group.GroupId);
                     a.AddWithValue("F_DESCRIPTION", group.Description);
                     a.AddWithValue("F_GROUP_NAME", group.GroupName);
-                }, dataSourceKey: Utility.GetDataSourceKey(platId)) > 0;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) > 0;
         }
         public static bool DeleteServerGroup(int platId, string[] serverGroupId)
         {
@@ -124,7 +124,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 {
                     for (var i = 0; i < serverGroupId.Length; i++)
                         a.AddWithValue("F_GROUP_ID" + i, serverGroupId[i] == null ? null : serverGroupId[i].Trim('\''));
-                }, dataSourceKey: Utility.GetDataSourceKey(platId)) >= -1;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) >= -1;
         }
         public static bool SaveServerGroup(int platId, string serverId, string groupId, string parentId)
         {
@@ -145,7 +145,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     a.AddWithValue("F_PARENT_ID", string.IsNullOrEmpty(parentId) ? null : parentId);
                     a.AddWithValue("F_COMPUTER_ID", serverId);
 
-                }, dataSourceKey: Utility.GetDataSourceKey(platId)) > 0;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) > 0;
         }
     }
 }

@@ -48,7 +48,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     })
                 },
                 a => a.AddWithValue(":F_ROOM_ID", roomId),
-                dataSourceKey: Utility.GetDataSourceKey(platId));
+                dataSourceName: Utility.GetDataSourceKey(platId));
 
             CacheManager<ServerRoom>.Instance.Set(key, t);
 
@@ -70,7 +70,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             t = LiteDB.ExecuteAndGetInstanceList<ServerRoom>(
                 "SELECT * FROM  T_TPM_SERVER_ROOM",
                 (OnNetTypeRecordMapper),
-                dataSourceKey: Utility.GetDataSourceKey(platId)
+                dataSourceName: Utility.GetDataSourceKey(platId)
                 );
 
             CacheManager<List<ServerRoom>>.Instance.Set(key, t);

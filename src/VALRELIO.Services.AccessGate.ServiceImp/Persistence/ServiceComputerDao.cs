@@ -6,7 +6,6 @@ using System.Linq;
 
 using VALRELIO.Services.GSqlWraper;
 using VALRELIO.Services.AccessGate.Common;
-using VALRELIO.Services.AccessGate.Api.Contract;
 
 using VALRELIO.Services.AccessGate.ServiceInterface;
 using VALRELIO.Services.AccessGate.ServiceInterface.Model;

@@ -3,8 +3,6 @@ using VALRELIO.Services.AccessGate.ServiceInterface;
 using System.ServiceModel;
 using VALRELIO.Services.AccessGate.ServiceInterface.Exceptions;
 using VALRELIO.Services.AccessGate.LogTracker;
-using VALRELIO.Services.AccessGate.Common.Aop.AopProxy;
-using VALRELIO.Services.AccessGate.Common.ActivityEngine;
 using System.Transactions;
 using VALRELIO.Services.AccessGate.ServiceInterface.Model;
 

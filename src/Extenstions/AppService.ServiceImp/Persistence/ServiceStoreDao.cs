@@ -17,7 +17,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <param name="serviceId">服务ID</param>
         /// <param name="netType">请求网络类型 0内网  1 外网 null 不区分网络</param>
         /// </summary>
-        internal static ServiceStore GetServiceStore(int platId, string serviceId, int? netType)
+        internal static ServiceStore GetServiceStore(int platId, string serviceId, int? netType = null)
         {
             string cacheKey = string.Format("{0}_{1}_{2}", platId, serviceId, netType);
             var result = CacheManager<ServiceStore>.Instance.Get(cacheKey);

@@ -11,7 +11,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
     {
         static RecordMapper<RelComputerService> _ReMapperFunc;
 
-        internal static List<ServiceInterface.Model.RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType)
+        internal static List<ServiceInterface.Model.RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType = null)
         {
             string key = string.Format("{0}_{1}_{2}",platId,serviceId,netType);
             List<ServiceInterface.Model.RelComputerService> _cacheData = CacheManager<List<ServiceInterface.Model.RelComputerService>>.Instance.Get(key);
@@ -99,6 +99,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     a.AddWithValue("F_REL_ID", relId);
                 },null, Utility.GetDataSourceKey(platId));
             Result.PlatId = platId;
+            Result.ServiceComputer = ServiceComputerDao.GetServiceComputer(platId, Result.ComputerId);
             return Result;
         }
 

@@ -93,7 +93,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             return LiteDB.ExecuteNonQuery("DELETE FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_POOLID in (" + string.Join(",", paramNames) + ");",
                 a =>
                 {
-                    for (int i = 0; i < poolId.Length; i++) a.AddWithValue(paramNames[i], (object)poolId[i]);
+                    for (int i = 0; i < poolId.Length; i++) a.AddWithValue(paramNames[i], (object)poolId[i].Trim('\''));
                 }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
         internal static bool OverdueTheNodoPools(int platId)

@@ -1,0 +1,45 @@
+-- AccessGate install rows: the rows the install code later updates in place.
+-- SaasPlatSettingDao.InstallAndIntPlatId sets F_PLAT_ID (platform rows with F_PLAT_CODE='default',
+-- T_TPM_REL_COMPUTER_SERVICE); NetTypeDao.InstallNetTypeGateHost and ServiceStoreDao.ModifyNetType
+-- replace the $MasterServerLanIp$ / $MasterServerWanIp$ / $MasterServerWebPort$ placeholders.
+
+INSERT INTO T_TPM_SAAS_PLAT_SETTING
+    (F_PLAT_CODE, F_PLAT_ID, F_PLAT_NAME, F_IS_SAAS, F_DATA_SOURCE_KEY, F_DEPLOY_TYPE)
+VALUES
+    ('default', 0, '默认平台', 0, 'default', 0);
+
+INSERT INTO T_TPM_PLAT_SETTING
+    (F_PLAT_CODE, F_PLAT_ID, F_PLAT_NAME, F_IS_SAAS, F_DATA_SOURCE_KEY, F_DEPLOY_TYPE)
+VALUES
+    ('default', 0, '默认平台', 0, 'default', 0);
+
+INSERT INTO T_TPM_NETTYPE (F_NETTYPE_ID, F_NETTYPE_NAME, F_ACCESS_GATE_HOST)
+VALUES (0, '局域网', 'http://$MasterServerLanIp$:$MasterServerWebPort$');
+
+INSERT INTO T_TPM_NETTYPE (F_NETTYPE_ID, F_NETTYPE_NAME, F_ACCESS_GATE_HOST)
+VALUES (1, '互联网', 'http://$MasterServerWanIp$:$MasterServerWebPort$');
+
+-- The platform web site (RelyType 2 = IIS website).
+INSERT INTO T_TPM_SERVICE_STORE
+    (F_SERVICE_ID, F_SERVICE_CODE, F_SERVICE_NAME, F_IS_NEED_PORT, F_BLANCE_TYPE, F_RELY_TYPE,
+     F_DESCRIPTION, F_ADD_TIME, F_MODIFY_TIME)
+VALUES
+    ('00000000-0000-0000-0000-000000000001', 'WebServer', '平台网站', 1, 0, 2,
+     '平台网站', now(), now());
+
+-- Its deployment; no computer yet.
+INSERT INTO T_TPM_REL_COMPUTER_SERVICE
+    (F_REL_ID, F_PLAT_ID, F_SERVICE_ID, F_COMPUTER_ID, F_LISTEN_PORT, F_IS_OPEN, F_RUNSTATUS)
+VALUES
+    ('00000000-0000-0000-0000-000000000101', 0, '00000000-0000-0000-0000-000000000001', NULL, NULL, 1, 0);
+
+-- Its address per network type (0 = LAN, 1 = Internet).
+INSERT INTO T_TPM_RELSERVICE_NETTYPE
+    (F_REL_TYPEID, F_REL_ID, F_NETTYPE_ID, F_INSTANCE_ADDRESS, F_INSTANCE_PORT, F_ENABLED, F_ADD_TIME, F_MODIFY_TIME)
+VALUES
+    ('00000000-0000-0000-0000-000000000201', '00000000-0000-0000-0000-000000000101', 0, '$MasterServerLanIp$', NULL, 1, now(), now());
+
+INSERT INTO T_TPM_RELSERVICE_NETTYPE
+    (F_REL_TYPEID, F_REL_ID, F_NETTYPE_ID, F_INSTANCE_ADDRESS, F_INSTANCE_PORT, F_ENABLED, F_ADD_TIME, F_MODIFY_TIME)
+VALUES
+    ('00000000-0000-0000-0000-000000000202', '00000000-0000-0000-0000-000000000101', 1, '$MasterServerWanIp$', NULL, 1, now(), now());
