@@ -114,7 +114,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
         internal static bool AddNetType(int platId, NetType netType)
         {
-            if (netType.NetTypeId < 1)
+            if (netType.NetTypeId < 0)
             {
                 netType.NetTypeId = GetNextNetTypeId(platId);
             }
