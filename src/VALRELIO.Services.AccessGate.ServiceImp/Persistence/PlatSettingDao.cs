@@ -32,7 +32,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             {
                 platSetting.RelComputerService.ForEach(relService =>
                 {
-                    relService.RelServiceNetType = RelServiceNetTypeDao.GetRelServiceNetTypeByServiceRelId(platId, relService.ServiceId, netType);
+                    relService.RelServiceNetType = RelServiceNetTypeDao.GetRelServiceNetTypeByServiceRelId(platId, relService.RelId, netType);
                 });
             }
 

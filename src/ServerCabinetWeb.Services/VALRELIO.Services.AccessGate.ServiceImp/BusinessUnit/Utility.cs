@@ -55,7 +55,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             try
             {
                 var obj = SaasPlatSettingProvider.Instance.GetPlatSetting(platId.Value);
-                return obj.PlatCode;
+                return rootPath + @"\" + obj.PlatCode;
             }
             catch (Exception ex)
             {
