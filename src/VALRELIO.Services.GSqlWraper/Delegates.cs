@@ -42,7 +42,14 @@ namespace VALRELIO.Services.GSqlWraper
         /// </summary>
         public static T Get<T>(this IDataReader record, string name, T defaultValue)
         {
-            object value = record[record.GetOrdinal(name)];
+            return ConvertTo(record[record.GetOrdinal(name)], defaultValue);
+        }
+
+        /// <summary>
+        /// 把数据库值转换为 T（含可空类型与枚举），null/DBNull 时返回默认值
+        /// </summary>
+        internal static T ConvertTo<T>(object value, T defaultValue)
+        {
             if (value == null || value is DBNull)
             {
                 return defaultValue;

@@ -36,12 +36,8 @@ namespace VALRELIO.Services.GSqlWraper
         public static T ExecuteScalar<T>(string sql, ParameterMapper parameterMapper = null,
             OutputParameterMapper outputParameterMapper = null, string dataSourceName = null, GSqlConnection connection = null)
         {
-            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, false, cmd =>
-            {
-                object value = cmd.ExecuteScalar();
-                if (value == null || value is DBNull) return default(T);
-                return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
-            });
+            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, false,
+                cmd => GSqlExtend.ConvertTo(cmd.ExecuteScalar(), default(T)));
         }
 
         public static T ExecuteAndGetInstance<T>(string sql, RecordMapper<T> recordMapper, ParameterMapper parameterMapper = null,
