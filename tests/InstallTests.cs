@@ -14,15 +14,6 @@ namespace ServiceImp.Tests
     /// <summary>Install jobs of ConsoleInstallProvider that run here: local machine id, SQL Server and Oracle connection tests.</summary>
     public class InstallTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void InstallLocalMachineIdMarksComputerConfigured()
         {
@@ -40,14 +31,14 @@ namespace ServiceImp.Tests
         [Fact]
         public void TestSqlConnectSurfacesConnectionError()
         {
-            Assert.Throws<SqlException>(() => new ConsoleInstallProvider().TestSqlConnect("127.0.0.1," + FreePort(), "sa", "pw"));
+            Assert.Throws<SqlException>(() => new ConsoleInstallProvider().TestSqlConnect("127.0.0.1," + ConsoleListener.FreePort(), "sa", "pw"));
         }
 
         [Fact]
         public void TestOracleConnectErrors()
         {
             var provider = new ConsoleInstallProvider();
-            Assert.Contains("无应答", Assert.Throws<Exception>(() => provider.TestOracleConnect("127.0.0.1:" + FreePort(), "orcl", "u", "p")).Message);
+            Assert.Contains("无应答", Assert.Throws<Exception>(() => provider.TestOracleConnect("127.0.0.1:" + ConsoleListener.FreePort(), "orcl", "u", "p")).Message);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try

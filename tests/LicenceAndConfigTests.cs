@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using VALRELIO.Services.AccessGate.Common;
 using VALRELIO.Services.AccessGate.Common.SysConfig;
 using VALRELIO.Services.AccessGate.Common.SysConfig.ConfigValue;
@@ -216,7 +212,7 @@ namespace ServiceImp.Tests
         }
 
         [Fact]
-        public async Task MasterServerConfigFromFileOrMasterConsole()
+        public void MasterServerConfigFromFileOrMasterConsole()
         {
             Db.Reset();
             Assert.Null(P.GetMasterServerValrelioConfig(Id, "127.0.0.1", 1));
@@ -226,37 +222,14 @@ namespace ServiceImp.Tests
             var local = P.GetMasterServerValrelioConfig(Id, "127.0.0.1", 1);
             Assert.Equal("Valrelio", local.AppSettings.Single(a => a.Name == "PlatWebsiteName").Value);
 
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            http.Start();
-            try
+            var remote = new SysConfig();
+            remote.AppSettings.Add(new Property { Name = "PlatCode", Value = "remote" });
+            using (var console = new ConsoleListener { Reply = Xml.SerializeToXmlStr(remote, true) })
             {
-                string body = null, path = null;
-                var serve = Task.Run(() =>
-                {
-                    var ctx = http.GetContext();
-                    path = ctx.Request.Url.AbsolutePath;
-                    body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                    var remote = new SysConfig();
-                    remote.AppSettings.Add(new Property { Name = "PlatCode", Value = "remote" });
-                    byte[] bytes = Encoding.UTF8.GetBytes(Xml.SerializeToXmlStr(remote, true));
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    ctx.Response.Close();
-                });
                 ConfigConstString.LocalMachineId = "m1";
-                var master = P.GetMasterServerValrelioConfig(Id, "127.0.0.1", port);
-                await serve;
+                var master = P.GetMasterServerValrelioConfig(Id, "127.0.0.1", console.Port);
                 Assert.Equal("remote", master.AppSettings.Single().Value);
-                Assert.Equal("/ConsoleHandler.ashx", path);
-                Assert.Equal("OperaterType=GetValrelioConfig&platId=1", body);
-            }
-            finally
-            {
-                http.Close();
+                Assert.Equal("/ConsoleHandler.ashx?OperaterType=GetValrelioConfig&platId=1", Assert.Single(console.Got));
             }
         }
     }

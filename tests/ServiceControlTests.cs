@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -39,7 +38,7 @@ namespace ServiceImp.Tests
     {
         const string Msg = AppServiceKeys.Msg, Notice = "/ConsoleHandler.ashx?OperaterType=", Notify = Notice + "ProcessLocalNodoPool&platId=1";
         const int P = Db.PlatId;
-        readonly Listener console = new Listener();
+        readonly ConsoleListener console = new ConsoleListener();
         readonly int[] before = Sleepers();
         static ServiceControlManager M => ServiceControlManager.Instance;
         static IISManager Iis => IISManager.Instance;
@@ -71,7 +70,7 @@ namespace ServiceImp.Tests
             ConfigConstString.LocalMachineId = "m1";
             Db.Computer("m1", "M1", serverType: 0);
             Db.Computer("m2", "M2", consolPort: console.Port);
-            Db.Computer("m3", "M3", consolPort: Listener.FreePort());
+            Db.Computer("m3", "M3", consolPort: ConsoleListener.FreePort());
             Db.Service("sA", "cA");
             Db.Service("sL", "cL", licenseProductId: 7);
             Db.Service("sM", Msg, 1);
@@ -80,23 +79,6 @@ namespace ServiceImp.Tests
             var s = Svc(Msg);
             s.ProcessId = null; s.Status = Unknown; s.Operation = None; s.LastActivateTime = DateTime.MinValue;
             return s;
-        }
-
-        sealed class Listener : IDisposable
-        {
-            readonly HttpListener l = new HttpListener();
-            public readonly int Port = FreePort();
-            public readonly List<string> Got = new List<string>();
-
-            public Listener()
-            {
-                l.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-                l.Start();
-                Task.Run(() => { for (HttpListenerContext c; (c = Next()) != null; c.Response.Close()) lock (Got) Got.Add(c.Request.Url.AbsolutePath + "?" + new StreamReader(c.Request.InputStream).ReadToEnd()); });
-            }
-            HttpListenerContext Next() { try { return l.GetContext(); } catch (Exception) { return null; } }
-            public static int FreePort() { var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); int p = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop(); return p; }
-            public void Dispose() => l.Close();
         }
 
         [Fact]
