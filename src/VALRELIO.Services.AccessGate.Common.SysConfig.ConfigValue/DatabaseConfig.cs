@@ -1,6 +1,5 @@
-using System;
 using System.Collections.Generic;
-using VALRELIO.Services.GSqlWraper;
+using VALRELIO.Services.AccessGate.ServiceImp;
 
 namespace VALRELIO.Services.AccessGate.Common.SysConfig.ConfigValue
 {
@@ -57,15 +56,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig.ConfigValue
         /// </summary>
         public KeyValuePair<bool, string> GetStatus()
         {
-            try
-            {
-                LiteDB.TestConnect(ProviderName, DatabaseType, DataSource, InitialCatalog, UserID, Password);
-                return new KeyValuePair<bool, string>(true, "");
-            }
-            catch (Exception ex)
-            {
-                return new KeyValuePair<bool, string>(false, ex.Message);
-            }
+            return SystemResourceProvider.Instance.GetDatabaseConnectStatus(this);
         }
     }
 }
