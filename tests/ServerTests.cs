@@ -155,12 +155,14 @@ namespace ServiceImp.Tests
             Group("g9", 2);
             Db.Computer("a", "a", groupId: "g1");
             Db.Computer("b", "b", groupId: "g1");
+            Db.Exec("UPDATE T_TPM_SERVICE_COMPUTER SET F_POSITION='A-02', F_DESCRIPTION='web cluster'");
 
             var list = P.ListServerGroup(1);
             var g1 = Assert.Single(list);
             Assert.Equal("Group g1", g1.GroupName);
             Assert.Equal("a,b", Ids(g1.ServiceComputer));
             Assert.Equal("a,b", Ids(P.GetServerGroup(1, "g1").ServiceComputer));
+            Assert.Equal("A-02", P.GetServerGroup(1, "g1").ServiceComputer[0].Position);
             Assert.Null(P.GetServerGroup(1, "g9"));
 
             Assert.True(P.AddServerGroup(1, new ServerGroup { GroupId = "g2", GroupName = "Two", Description = "second" }));
@@ -191,24 +193,27 @@ namespace ServiceImp.Tests
             Db.Computer("k2", "child two");
             Db.Computer("plain", "plain");
             Db.Computer("k3", "child three");
+            Db.Computer("k4", "child four");
             Db.Rel("rc", "s1", "c");
             Db.RelNet("rc", 0, "10.0.0.1", 81);
             Db.RelNet("rc", 1, "1.2.3.4", 82);
 
             Assert.True(P.SaveServerGroup(1, "k2", null, "c"));
+            CacheManager<object>.Reset();
+            Assert.True(P.SaveServerGroup(1, "k4", null, "c"));
             Assert.True(P.SaveServerGroup(1, "k3", "g1", null));
             Assert.True(P.SaveServerGroup(1, "plain", null, "k3"));
 
             Assert.Equal("c", Col("F_PARENT_ID", "k2"));
             Assert.Equal("g1", Col("F_GROUP_ID", "k3"));
             Assert.Equal("k3", Col("F_PARENT_ID", "plain"));
-            foreach (var child in new[] { "k1", "k2" })
+            foreach (var child in new[] { "k1", "k2", "k4" })
             {
                 Assert.Equal("s1", Db.Scalar<string>("SELECT F_SERVICE_ID FROM T_TPM_REL_COMPUTER_SERVICE WHERE F_COMPUTER_ID='" + child + "'"));
                 Assert.Equal("0:10.0.0.1:81,1:1.2.3.4:82", Db.Scalar<string>("SELECT string_agg(n.F_NETTYPE_ID || ':' || n.F_INSTANCE_ADDRESS || ':' || n.F_INSTANCE_PORT, ',' ORDER BY n.F_NETTYPE_ID) " +
                     "FROM T_TPM_RELSERVICE_NETTYPE n JOIN T_TPM_REL_COMPUTER_SERVICE r ON r.F_REL_ID=n.F_REL_ID WHERE r.F_COMPUTER_ID='" + child + "'"));
             }
-            Assert.Equal(3, Db.Scalar<int>("SELECT COUNT(*) FROM T_TPM_REL_COMPUTER_SERVICE"));
+            Assert.Equal(4, Db.Scalar<int>("SELECT COUNT(*) FROM T_TPM_REL_COMPUTER_SERVICE"));
 
             Assert.True(P.SaveServerGroup(1, "k2", null, null));
             Assert.Null(Col("F_PARENT_ID", "k2"));
@@ -222,11 +227,13 @@ namespace ServiceImp.Tests
             Db.Computer("a", "a", roomId: "room1");
             Db.Computer("b", "b", roomId: "room1");
             Db.Computer("c", "c", roomId: "room2");
+            Db.Exec("UPDATE T_TPM_SERVICE_COMPUTER SET F_POSITION='A-02', F_DESCRIPTION='web cluster'");
 
             var room = P.GetServerRoom(1, "room1");
             Assert.Equal("Room One", room.RoomName);
             Assert.Equal("Rack 1", room.Rack);
             Assert.Equal("a,b", Ids(room.ServiceComputers));
+            Assert.Equal("A-02", room.ServiceComputers[0].Position);
             Assert.Null(P.GetServerRoom(1, "none"));
             Assert.Equal("room1,room2", string.Join(",", P.GetServerRoomList(1).Select(a => a.RoomId).OrderBy(a => a)));
             Assert.Throws<ArgumentOutOfRangeException>(() => P.GetServerRoomList(0));

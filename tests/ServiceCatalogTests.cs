@@ -90,6 +90,7 @@ namespace ServiceImp.Tests
         {
             Rows();
             Db.Computer("cl", "cluster", cluster: true); Db.Computer("n1", "node1", parentId: "cl"); Db.Computer("n2", "node2", parentId: "cl");
+            Db.Rel("rn1", "s2", "n1"); Db.RelNet("rn1", 1, "10.0.0.9");
             var rels = new List<RelComputerService>
             {
                 new RelComputerService { ServiceId = "s1", ComputerId = "c1", RelServiceNetType = { new RelServiceNetType { NetTypeId = 1, InstanceAddress = "10.9.9.9" },

@@ -98,6 +98,10 @@ namespace ServiceImp.Tests
             msg.Status = Up;
             msg.DoOperationBehaveSync(ShreadDown, null, (o, s) => got.Add(s));
             Assert.Equal(new[] { Up, Up, Down, Unknown }, got.ToArray());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            var again = new ImServerMessage(msg.MemoryMappedAppServiceConfig, P, "p1");
+            Assert.Equal(new object[] { Up, NetRestart, Started()[0] }, new object[] { again.Status, again.Operation, again.ProcessId });
         }
 
         [Fact]
@@ -160,6 +164,10 @@ namespace ServiceImp.Tests
             Db.Rel("l1", "sL", "m1", open: false);
             Assert.True(M.SetServiceComputerUp(P, "sA", new[] { "a1" }));
             Assert.Equal(new[] { 1, -1, -1, 0, 1, 3, 1, 0 }, Pools(Start, "a1", "a2").Concat(Pools(Stop, "a1", "a2")).Concat(Runs("a1", "a2")).Concat(Col("F_IS_OPEN", "a1", "a2")));
+            Assert.True(M.SetServiceComputerUp(P, "sA", new[] { "a1" }));
+            Assert.True(M.SetServiceComputerUp(P, "sA", new[] { "a2" }));
+            Assert.True(M.SetServiceComputerUp(P, "sA", new[] { "a2" }));
+            Assert.Equal(2, Counts("a2")[0]);
             Assert.False(M.SetServiceComputerUp(P, "sL", new[] { "l1" }));
             Assert.False(M.SetServiceComputerUp(P, "none", new[] { "l1" }));
             Assert.Equal(new[] { 0, 0 }, Counts("l1").Concat(Col("F_IS_OPEN", "l1")));

@@ -57,21 +57,21 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         /// </summary>
         public static readonly TimeSpan OperationTimeout = TimeSpan.FromSeconds(5);
 
+        private readonly MemoryMappedFile _file;
+
         private readonly MemoryMappedViewAccessor _view;
 
         protected MemoryMappedService(MemoryMappedAppService memoryMappedAppService, int platId, string platCode)
         {
             MemoryMappedAppServiceConfig = memoryMappedAppService;
             PlatId = platId;
-            PlatCode = platCode;
-            _view = MemoryMappedFile.CreateOrOpen(ServiceMapName, MsgOffset + MsgMaxBytes).CreateViewAccessor();
+            _file = MemoryMappedFile.CreateOrOpen(ServiceMapName, MsgOffset + MsgMaxBytes);
+            _view = _file.CreateViewAccessor();
         }
 
         public MemoryMappedAppService MemoryMappedAppServiceConfig { get; private set; }
 
         public int PlatId { get; private set; }
-
-        public string PlatCode { get; private set; }
 
         public virtual string ServiceName
         {
@@ -153,10 +153,6 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
             else if (operation == OperationBehave.ShreadDown)
             {
                 Stop();
-            }
-            else
-            {
-                Operation = operation;
             }
             StatusBehave expected = operation == OperationBehave.Startup ? StatusBehave.Up : StatusBehave.Down;
             DateTime deadline = DateTime.Now + OperationTimeout;

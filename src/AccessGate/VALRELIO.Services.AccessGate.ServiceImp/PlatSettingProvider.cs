@@ -513,6 +513,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             relService.RelServiceNetType.ForEach(b =>
             {
                 b.RelId = newRelId;
+                b.RelNetTypeId = null;
                 b.ModifyTime = DateTime.Now;
                 b.Enabled = true;
                 this.AddUpdateRelServiceNetType(platId, b);

@@ -44,7 +44,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                                                       ConsolPort = r.Get<int?>("F_CONSOL_PORT"),
                                                       ComputerOnlineStatus =
                                                           (ComputerOnlineStatus) r.Get<int>("F_SERVER_STATUS"),
-                                                      Position = r.Get<string>("F_DESCRIPTION"),
+                                                      Position = r.Get<string>("F_POSITION"),
                                                       Description = r.Get<string>("F_DESCRIPTION"),
                                                       AddTime = r.Get<DateTime>("F_ADD_TIME"),
                                                       ModifyTime = r.Get<DateTime>("F_MODIFY_TIME"),

@@ -40,7 +40,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                             LocalIP = r.Get<string>("F_LOCAL_IP"),
                             InternetIP = r.Get<string>("F_INTERNET_IP"),
                             ConsolPort = r.Get<int?>("F_CONSOL_PORT"),
-                            Position = r.Get<string>("F_DESCRIPTION"),
+                            Position = r.Get<string>("F_POSITION"),
                             Description = r.Get<string>("F_DESCRIPTION"),
                             AddTime = r.Get<DateTime>("F_ADD_TIME"),
                             ModifyTime = r.Get<DateTime>("F_MODIFY_TIME")

@@ -368,7 +368,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 Array.ForEach(relComputerServiceIds, 
                     a =>
                         {
-                            if (!poolCollect.Exists(x => x.PoolId == a && x.OperateFlag == OperateFlag.OpenService))
+                            if (!poolCollect.Exists(x => x.RelId == a && x.OperateFlag == OperateFlag.OpenService))
                             {
                                 ServiceControlPoolProvider.Instance.Add(platId, new ServiceControlPool()
                                     {
@@ -386,7 +386,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 serviceStore.RelComputerService.ForEach(a =>
                 {
                     if ((!relComputerServiceIds.Contains(a.RelId)) &&
-                        !poolCollect.Exists(x => x.PoolId == a.RelId && x.OperateFlag == OperateFlag.StopService))
+                        !poolCollect.Exists(x => x.RelId == a.RelId && x.OperateFlag == OperateFlag.StopService))
                     {
                         ServiceControlPoolProvider.Instance.Add(platId, new ServiceControlPool()
                             {
