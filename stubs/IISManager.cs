@@ -1,5 +1,5 @@
-// Stand-in for IIS (the Windows web server host), which cannot be had here.
-// It keeps each web site's state in memory; no web server is started or stopped.
+// IIS（Windows 网站宿主）的替身：此处无法获得 IIS。
+// 只在内存中保存各网站的状态，不启动也不停止任何网站服务器。
 using System.Collections.Generic;
 
 namespace VALRELIO.Services.AccessGate.Common
@@ -38,12 +38,12 @@ namespace VALRELIO.Services.AccessGate.Common
 
         public void Start(string siteName)
         {
-            lock (_sites) _sites[siteName ?? ""] = IISStatus.Started;
+            lock (_sites) _sites[siteName] = IISStatus.Started;
         }
 
         public void Stop(string siteName)
         {
-            lock (_sites) _sites[siteName ?? ""] = IISStatus.Stopped;
+            lock (_sites) _sites[siteName] = IISStatus.Stopped;
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace VALRELIO.Services.AccessGate.Common
         public IISStatus Status(string siteName)
         {
             IISStatus status;
-            lock (_sites) return _sites.TryGetValue(siteName ?? "", out status) ? status : IISStatus.Stopped;
+            lock (_sites) return _sites.TryGetValue(siteName, out status) ? status : IISStatus.Stopped;
         }
 
         /// <summary>

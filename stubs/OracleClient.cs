@@ -1,5 +1,5 @@
-// Stand-in for an Oracle client: no Oracle data provider for net48 is served here.
-// Open tries the listener address over TCP; no table space can be confirmed, since no Oracle server speaks to it.
+// Oracle 客户端的替身：此处没有适用于 net48 的 Oracle 数据提供程序。
+// Open 以 TCP 连接监听地址；没有 Oracle 服务器应答，因此无法确认表空间。
 using System;
 using System.Net.Sockets;
 

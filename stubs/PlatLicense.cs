@@ -1,5 +1,5 @@
-// Stand-in for the VALRELIO lock-token licence server and its licence reader, which cannot be had here.
-// It always refuses: no licence XML, lock id 0, nothing licensed. No key, setting or test passes it.
+// VALRELIO 加密锁许可服务及其许可读取器的替身：此处无法获得许可服务。
+// 始终拒绝：没有许可报文，锁号为 0，任何产品或模块均未许可。没有任何密钥、配置或测试能通过它。
 namespace VALRELIO.Services.AccessGate.Api
 {
     /// <summary>

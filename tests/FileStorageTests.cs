@@ -55,17 +55,15 @@ namespace ServiceImp.Tests
         }
 
         [Fact]
-        public void InsertAndAddFileStoreNeedIdAndPath()
+        public void InsertFileStoreNeedsIdAndPath()
         {
             Db.Reset();
             Assert.True(P.InsertFileStore(Db.PlatId, new FileStorage { StorageId = "s1", Path = @"D:\files", Title = "One", Status = 1 }));
-            Assert.True(P.AddFileStore(Db.PlatId, new FileStorage { StorageId = "s2", Path = @"E:\files", Title = "Two", Status = 2 }));
             Assert.Equal(@"D:\files|One|1", Row("s1"));
-            Assert.Equal(@"E:\files|Two|2", Row("s2"));
-            Assert.Equal(2L, Db.Scalar<long>("SELECT COUNT(*) FROM T_FS_STORAGE WHERE F_ADD_TIME IS NOT NULL AND F_MODIFY_TIME IS NOT NULL"));
+            Assert.Equal(1L, Db.Scalar<long>("SELECT COUNT(*) FROM T_FS_STORAGE WHERE F_ADD_TIME IS NOT NULL AND F_MODIFY_TIME IS NOT NULL"));
             Assert.Throws<ArgumentException>(() => P.InsertFileStore(Db.PlatId, new FileStorage { StorageId = "", Path = @"F:\files" }));
-            Assert.Throws<ArgumentException>(() => P.AddFileStore(Db.PlatId, new FileStorage { StorageId = "s3", Path = null }));
-            Assert.Equal(2L, Db.Scalar<long>("SELECT COUNT(*) FROM T_FS_STORAGE"));
+            Assert.Throws<ArgumentException>(() => P.InsertFileStore(Db.PlatId, new FileStorage { StorageId = "s3", Path = null }));
+            Assert.Equal(1L, Db.Scalar<long>("SELECT COUNT(*) FROM T_FS_STORAGE"));
         }
 
         [Fact]

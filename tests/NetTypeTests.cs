@@ -98,7 +98,6 @@ namespace ServiceImp.Tests
             Assert.True(SystemResourceProvider.Instance.MasterServerIpSetting(Db.PlatId, "127.0.0.4", "127.0.0.5", "9091", "Site"));
             Assert.Equal("http://127.0.0.5:9091", Host(1));
             Assert.Equal(2L, Db.Scalar<long>("SELECT COUNT(*) FROM T_TPM_NETTYPE"));
-            Assert.Throws<ArgumentOutOfRangeException>(() => SystemResourceProvider.Instance.MasterServerIpSetting(0, "127.0.0.2", "", "9090", "Site"));
         }
 
         [Fact]

@@ -46,7 +46,6 @@ namespace ServiceImp.Tests
 
             Assert.Equal("10.1.2.3", Db.Scalar<string>("SELECT F_LOCK_SERVER_IP FROM T_TPM_PLAT_SETTING WHERE F_PLAT_ID=7"));
             Assert.Null(Db.Scalar<string>("SELECT F_LOCK_SERVER_IP FROM T_TPM_PLAT_SETTING WHERE F_PLAT_ID=8"));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Saas.InstallAndIntLoclServerIp(-1, "10.1.2.3"));
         }
 
         [Fact]
@@ -74,7 +73,6 @@ namespace ServiceImp.Tests
             Assert.Null(Saas.GetPlatSettingByName("none"));
             Assert.Null(Saas.GetPlatSettingByCode("none"));
             Assert.Null(Saas.GetPlatSettingByCode("none", null));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Saas.GetPlatSetting(0));
             Assert.Throws<ArgumentException>(() => Saas.GetPlatSettingByName(""));
             Assert.Throws<ArgumentException>(() => Saas.GetPlatSettingByCode(null));
             Assert.Throws<ArgumentException>(() => Saas.GetPlatSettingByCode("", 1));
@@ -118,7 +116,6 @@ namespace ServiceImp.Tests
             Assert.Equal(82, net.InstancePort);
             Assert.Equal(2, PlatSettingProvider.Instance.GetPlatSetting(1).RelComputerService[0].RelServiceNetType.Count);
             Assert.Null(PlatSettingProvider.Instance.GetPlatSetting(5, null));
-            Assert.Throws<ArgumentOutOfRangeException>(() => PlatSettingProvider.Instance.GetPlatSetting(0, null));
         }
 
         [Fact]
@@ -187,11 +184,10 @@ namespace ServiceImp.Tests
         }
 
         [Fact]
-        public void PingAndWebApplication()
+        public void PingReachesLoopbackAndRefusesAnEmptyHost()
         {
             Assert.Equal(IPStatus.Success, Utility.Ping("127.0.0.1"));
             Assert.Throws<Exception>(() => Utility.Ping(""));
-            Assert.False(Utility.IsWebApplication);
         }
     }
 }

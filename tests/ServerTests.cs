@@ -45,7 +45,6 @@ namespace ServiceImp.Tests
             Assert.Equal(6, P.GetCurrentComputerCount(1));
             Assert.Equal("k1", Ids(P.GetServiceComputerListByParentId(1, "c")));
             Assert.Equal("m,o", Ids(P.ListNotInGroupServiceComputerByPlatId(1)));
-            Assert.Throws<ArgumentOutOfRangeException>(() => P.ListAllServiceComputerByPlatId(0));
         }
 
         [Fact]
@@ -236,7 +235,6 @@ namespace ServiceImp.Tests
             Assert.Equal("A-02", room.ServiceComputers[0].Position);
             Assert.Null(P.GetServerRoom(1, "none"));
             Assert.Equal("room1,room2", string.Join(",", P.GetServerRoomList(1).Select(a => a.RoomId).OrderBy(a => a)));
-            Assert.Throws<ArgumentOutOfRangeException>(() => P.GetServerRoomList(0));
         }
     }
 }

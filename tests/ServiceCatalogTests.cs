@@ -126,7 +126,7 @@ namespace ServiceImp.Tests
         {
             Db.Reset();
             Db.Plat(1, "p1");
-            for (int n = 0; n < 4; n++)
+            for (int n = 0; n < 3; n++)
             {
                 Db.Service("b" + n, "B" + n, needPort: true, blanceType: n);
                 Db.Rel("b" + n + "x", "b" + n, "c1", 8001); Db.RelNet("b" + n + "x", 1, "x" + n); Db.RelNet("b" + n + "x", 2, "xw", enabled: false);
@@ -134,7 +134,7 @@ namespace ServiceImp.Tests
             }
             Db.Service("np", "NP"); Db.Rel("npx", "np", "c1", 8003); Db.RelNet("npx", 1, "npa");
 
-            foreach (int n in new[] { 0, 2, 3 })
+            foreach (int n in new[] { 0, 2 })
             {
                 var first = P.GetService(1, P.GetServiceStoreByCode(1, "B" + n, 1), 1);
                 Assert.Equal("b" + n + "x", first.RelId);

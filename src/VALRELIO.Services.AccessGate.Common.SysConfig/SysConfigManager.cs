@@ -11,7 +11,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
     public class SysConfigManager
     {
         private static readonly object thisLock = new object();
-        private static SysConfigManager instance;
+        private static readonly SysConfigManager instance = new SysConfigManager();
 
         private readonly string _path;
         private readonly SysConfig _config;
@@ -24,13 +24,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
 
         public static SysConfigManager Instance
         {
-            get
-            {
-                lock (thisLock)
-                {
-                    return instance ?? (instance = new SysConfigManager());
-                }
-            }
+            get { return instance; }
         }
 
         /// <summary>

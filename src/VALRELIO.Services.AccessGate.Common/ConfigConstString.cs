@@ -6,13 +6,13 @@ using VALRELIO.Services.AccessGate.Common.SysConfig;
 namespace VALRELIO.Services.AccessGate.Common
 {
     /// <summary>
-    /// 配置常量：先读产品配置文件的 AppSettings，再读应用程序配置的 appSettings
+    /// 配置常量：读产品配置文件的 AppSettings（安装目录与配置文件名读应用程序配置的 appSettings）
     /// </summary>
     public static class ConfigConstString
     {
         private static string Get(string key)
         {
-            return SysConfigManager.Instance.AppSetting(key) ?? ConfigurationManager.AppSettings[key];
+            return SysConfigManager.Instance.AppSetting(key);
         }
 
         private static int GetInt(string key)

@@ -22,16 +22,12 @@ namespace VALRELIO.Services.AccessGate.Common
         }
 
         /// <summary>
-        /// 提交数据（data 为 null 时 GET）并返回响应文本
+        /// 提交数据并返回响应文本
         /// </summary>
         public static string GetHtml(string url, string data, string contentType, Encoding encoding)
         {
             using (var client = new WebClient { Encoding = encoding ?? Encoding.UTF8 })
             {
-                if (data == null)
-                {
-                    return client.DownloadString(url);
-                }
                 client.Headers[HttpRequestHeader.ContentType] = contentType ?? "application/x-www-form-urlencoded";
                 return client.UploadString(url, data);
             }

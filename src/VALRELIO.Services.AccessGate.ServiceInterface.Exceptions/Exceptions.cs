@@ -5,7 +5,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 未找到平台
     /// </summary>
-    [Serializable]
     public class PlatNotFoundException : Exception
     {
         public PlatNotFoundException()
@@ -21,7 +20,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 未找到服务或其服务器部署关联
     /// </summary>
-    [Serializable]
     public class ServiceNotFoundException : Exception
     {
         public ServiceNotFoundException()
@@ -37,7 +35,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 入口服务请求参数不正确
     /// </summary>
-    [Serializable]
     public class EntryArgumentException : Exception
     {
         public EntryArgumentException(string message)
@@ -49,7 +46,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 不支持的入口服务标识
     /// </summary>
-    [Serializable]
     public class EntryNotSupportedException : Exception
     {
         public EntryNotSupportedException(string message)
@@ -61,7 +57,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 连接加密锁或读取加密锁信息失败
     /// </summary>
-    [Serializable]
     public class LockTokenConnectException : Exception
     {
         public LockTokenConnectException(string message)
@@ -78,7 +73,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 帐套验证失败
     /// </summary>
-    [Serializable]
     public class AccountException : Exception
     {
         public AccountException(string message)
@@ -90,7 +84,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// SaaS 系统不支持该操作
     /// </summary>
-    [Serializable]
     public class PlatSaasException : Exception
     {
         public PlatSaasException()
@@ -101,7 +94,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 未设置加密锁服务地址
     /// </summary>
-    [Serializable]
     public class LockNotSetTokenException : Exception
     {
         public LockNotSetTokenException()
@@ -112,7 +104,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 未配置默认数据库
     /// </summary>
-    [Serializable]
     public class DataBaseNotConfigException : Exception
     {
         public DataBaseNotConfigException(string message)
@@ -124,7 +115,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 无法连接数据库
     /// </summary>
-    [Serializable]
     public class DataBaseConnectException : Exception
     {
         public DataBaseConnectException(string message)
@@ -136,7 +126,6 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface.Exceptions
     /// <summary>
     /// 操作检查未通过
     /// </summary>
-    [Serializable]
     public class CheckOerateException : Exception
     {
         public CheckOerateException(string message)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
@@ -27,7 +26,7 @@ namespace VALRELIO.Services.GSqlWraper
         public static int ExecuteNonQuery(string sql, ParameterMapper parameterMapper = null, bool inTransaction = false,
             OutputParameterMapper outputParameterMapper = null, string dataSourceName = null, GSqlConnection connection = null)
         {
-            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, inTransaction, cmd => cmd.ExecuteNonQuery());
+            return Execute(sql, parameterMapper, dataSourceName, inTransaction, cmd => cmd.ExecuteNonQuery());
         }
 
         /// <summary>
@@ -36,7 +35,7 @@ namespace VALRELIO.Services.GSqlWraper
         public static T ExecuteScalar<T>(string sql, ParameterMapper parameterMapper = null,
             OutputParameterMapper outputParameterMapper = null, string dataSourceName = null, GSqlConnection connection = null)
         {
-            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, false,
+            return Execute(sql, parameterMapper, dataSourceName, false,
                 cmd => GSqlExtend.ConvertTo(cmd.ExecuteScalar(), default(T)));
         }
 
@@ -52,7 +51,7 @@ namespace VALRELIO.Services.GSqlWraper
         public static T ExecuteAndGetInstance<T>(string sql, RecordMapper<T>[] recordMappers, ParameterMapper parameterMapper = null,
             OutputParameterMapper outputParameterMapper = null, string dataSourceName = null, GSqlConnection connection = null) where T : new()
         {
-            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, false, cmd =>
+            return Execute(sql, parameterMapper, dataSourceName, false, cmd =>
             {
                 using (DbDataReader reader = cmd.ExecuteReader())
                 {
@@ -74,7 +73,7 @@ namespace VALRELIO.Services.GSqlWraper
         public static List<T> ExecuteAndGetInstanceList<T>(string sql, RecordMapper<T> recordMapper, ParameterMapper parameterMapper = null,
             OutputParameterMapper outputParameterMapper = null, string dataSourceName = null, GSqlConnection connection = null) where T : new()
         {
-            return Execute(sql, parameterMapper, outputParameterMapper, dataSourceName, connection, false, cmd =>
+            return Execute(sql, parameterMapper, dataSourceName, false, cmd =>
             {
                 var list = new List<T>();
                 using (DbDataReader reader = cmd.ExecuteReader())
@@ -128,13 +127,12 @@ namespace VALRELIO.Services.GSqlWraper
                 source.GetPropertyValue(DataBaseConstStr.USERID), source.GetPropertyValue(DataBaseConstStr.PASSWORD));
         }
 
-        private static TResult Execute<TResult>(string sql, ParameterMapper parameterMapper, OutputParameterMapper outputParameterMapper,
-            string dataSourceName, GSqlConnection connection, bool inTransaction, Func<DbCommand, TResult> run)
+        private static TResult Execute<TResult>(string sql, ParameterMapper parameterMapper, string dataSourceName, bool inTransaction,
+            Func<DbCommand, TResult> run)
         {
-            DbConnection conn = connection != null ? connection.Connection : OpenDataSource(dataSourceName);
-            try
+            using (DbConnection conn = OpenDataSource(dataSourceName))
             {
-                if (conn.State != ConnectionState.Open) conn.Open();
+                conn.Open();
                 using (DbCommand cmd = conn.CreateCommand())
                 {
                     if (conn is NpgsqlConnection)
@@ -151,13 +149,8 @@ namespace VALRELIO.Services.GSqlWraper
                     if (inTransaction && Transaction.Current == null) cmd.Transaction = conn.BeginTransaction();
                     TResult result = run(cmd);
                     if (cmd.Transaction != null) cmd.Transaction.Commit();
-                    if (outputParameterMapper != null) outputParameterMapper(cmd.Parameters);
                     return result;
                 }
-            }
-            finally
-            {
-                if (connection == null) conn.Dispose();
             }
         }
 
