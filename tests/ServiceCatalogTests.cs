@@ -43,6 +43,7 @@ namespace ServiceImp.Tests
             Assert.Equal(new[] { "r1", "r2" }, s1.RelComputerService.Select(r => r.RelId).OrderBy(x => x));
             Assert.Equal("wan1", s1.RelComputerService.Single(r => r.RelId == "r1").RelServiceNetType.Single().InstanceAddress);
             Assert.Empty(s1.RelComputerService.Single(r => r.RelId == "r2").RelServiceNetType);
+            Assert.Empty(P.GetServiceStore(1, "s2").RelComputerService);
 
             var byCode = P.GetServiceStoreByCode(1, "Svc1", 1);
             Assert.Equal(new[] { "10.0.0.1", "10.0.0.2" }, byCode.RelComputerService.Select(r => r.RelServiceNetType.Single().InstanceAddress).OrderBy(x => x));

@@ -102,6 +102,11 @@ namespace ServiceImp.Tests
             Assert.Equal(new[] { "dep2" }, Ids(top.PowerDependService));
             Assert.Empty(top.PowerDependService[0].PowerDependService);
             Assert.Empty(list.Single(p => p.PoolId == "other3").PowerDependService);
+
+            Db.Service("s3", "S3", powerDependServiceId: "s3");
+            Db.Rel("r4", "s3", "c3");
+            Pool("self4", "r4", 80);
+            Assert.Empty(P.ListPreprocessingServiceControlPool(Db.PlatId).Single(p => p.PoolId == "self4").PowerDependService);
         }
 
         [Fact]

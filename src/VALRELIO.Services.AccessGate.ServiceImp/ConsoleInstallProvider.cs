@@ -13,14 +13,24 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
 {
     public class ConsoleInstallProvider : IConsoleInstallProvider
     {
+        /// <summary>
+        /// 用于客户端的服务代理
+        /// </summary>
+        private static IConsoleInstallProvider _service;
+
         private IConsoleInstallProvider getService()
         {
             #region ChannelFactory取得GTP.Gateway.Service.NetNamedPipe服务远程服务接口
+            //沿用已打开的通道，出错或已关闭时释放并重建
+            var channel = _service as ICommunicationObject;
+            if (channel != null && channel.State != CommunicationState.Faulted && channel.State != CommunicationState.Closed)
+                return _service;
+            if (channel != null) channel.Abort();
             NetNamedPipeBinding ent = new NetNamedPipeBinding();
             ent.MaxReceivedMessageSize = int.MaxValue;
             ent.ReaderQuotas.MaxStringContentLength = int.MaxValue;
 
-            return ChannelFactory<IConsoleInstallProvider>.CreateChannel(ent, new EndpointAddress(
+            return _service = ChannelFactory<IConsoleInstallProvider>.CreateChannel(ent, new EndpointAddress(
                     string.Format("net.pipe://localhost/{0}/IConsoleInstall", ConfigConstString.PlatId)));
             #endregion
         }

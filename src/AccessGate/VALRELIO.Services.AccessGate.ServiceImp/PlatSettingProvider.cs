@@ -133,7 +133,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 throw new Exception("服务器数量超过加密锁许可数量");
             }
 
-            ServiceComputer masterServerComputer = GetServiceComputer(platId, GetMasterServiceComputer(ConfigConstString.PlatId).ComputerId);
+            ServiceComputer masterServerComputer = GetServiceComputer(platId, GetMasterServiceComputer(platId).ComputerId);
       
 
             ArgumentHelper.AssertValuesNotNull(masterServerComputer);

@@ -123,12 +123,14 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 newestList.ForEach(p =>
                 {
                     if (_list.Exists(c => c.PoolId == p.PoolId)) { return; };
+                    _list.Add(p);//处理中，依赖回到本池时不再递归
                     var porList = ServiceControlPoolDao.ListPowerDependServicePoolByStatus(platId, p.PoolId, ControlPoolStatus.Preprocessing);
                     if (porList != null)
                     {
                          p.PowerDependService = ProcessServiceControlPoolList(porList, _list, platId); 
                         _list.AddRange(porList); 
                     }
+                    _list.Remove(p);
                     poollist.Add(p);
                 });
             }

@@ -53,6 +53,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         {
             get
             {
+                //沿用已打开的通道，出错或已关闭时释放并重建
+                var channel = _thisService as ICommunicationObject;
+                if (channel != null && channel.State != CommunicationState.Faulted && channel.State != CommunicationState.Closed)
+                    return _thisService;
+                if (channel != null) channel.Abort();
                 var netBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                 _thisService = ChannelFactory<IConsoleServiceProvider>.CreateChannel(netBinding, new EndpointAddress(string.Format("net.pipe://localhost/{0}/IConsoleServiceProvider", ConfigConstString.PlatId)));
                 return _thisService;

@@ -20,7 +20,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <returns></returns>
         public static XmlVersionInfo GetXmlVersionInfoService(string strCode, int platId)
         {
-            string cacheXmlVersion = string.Format("{0}_", strCode);
+            string cacheXmlVersion = string.Format("{0}_{1}_", platId, strCode);
             XmlVersionInfo xmlVersion = CacheManager<XmlVersionInfo>.Instance.Get(cacheXmlVersion);
             if (xmlVersion != null)
             {

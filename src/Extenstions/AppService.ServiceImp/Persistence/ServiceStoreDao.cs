@@ -28,7 +28,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             string S = @"SELECT * FROM T_TPM_SERVICE_STORE WHERE F_SERVICE_ID=:F_SERVICE_ID;
 
                 SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_STORE store
-                WHERE store.F_SERVICE_ID=rel.F_SERVICE_ID AND store.F_SERVICE_ID=:F_SERVICE_ID;";
+                WHERE store.F_SERVICE_ID=rel.F_SERVICE_ID AND rel.F_PLAT_ID=:F_PLAT_ID AND store.F_SERVICE_ID=:F_SERVICE_ID;";
             RecordMapper<ServiceStore>[] hah = new RecordMapper<ServiceStore>[]{
 
                 new RecordMapper<ServiceStore>(OnServiceStoreRecordMappers),
@@ -51,6 +51,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 hah, ap =>
                 {
                     ap.AddWithValue(":F_SERVICE_ID", serviceId);
+                    ap.AddWithValue(":F_PLAT_ID", platId);
                 }, null, Utility.GetDataSourceKey(platId));
 
             if (result != null && result.RelComputerService != null)
