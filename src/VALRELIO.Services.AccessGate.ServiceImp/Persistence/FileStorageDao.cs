@@ -10,9 +10,6 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 {
     internal class FileStorageDao
     {
-        static RecordMapper<FileStorage> fsMapper;
-        static RecordMapper<FileStorageApp> fsaMapper;
-
         internal static bool AddFileStorage(int platId, FileStorage fileStore)
         {
             int res = LiteDB.ExecuteNonQuery(@"INSERT INTO T_FS_STORAGE

@@ -9,12 +9,12 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
     {
         public static int GetNetTypeByHostName(int platId, string host)
         {
-            string netTypeId_str = LiteDB.ExecuteScalar<string>(@"SELECT top 1 F_NETTYPE_ID FROM T_TPM_NETTYPE WHERE  F_ACCESS_GATE_HOST LIKE CONCAT('%',:F_ACCESS_GATE_HOST,'%');",
+            string netTypeId = LiteDB.ExecuteScalar<string>(@"SELECT top 1 F_NETTYPE_ID FROM T_TPM_NETTYPE WHERE  F_ACCESS_GATE_HOST LIKE CONCAT('%',:F_ACCESS_GATE_HOST,'%');",
                 delegate(IParameterSet ps)
                 {
-                    ps.AddWithValue(":F_ACCESS_GATE_HOST", (object)host);
+                    ps.AddWithValue(":F_ACCESS_GATE_HOST", host);
                 }, null, Utility.GetDataSourceKey(platId));
-            if (!String.IsNullOrEmpty(netTypeId_str)) return int.Parse(netTypeId_str);
+            if (!String.IsNullOrEmpty(netTypeId)) return int.Parse(netTypeId);
             return 0;
         }
 
@@ -49,8 +49,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             };
             NetType result = LiteDB.ExecuteAndGetInstance<NetType>(sql, mappers, delegate(IParameterSet ps)
             {
-                ps.AddWithValue(":F_PLAT_ID", (object)platId);
-                ps.AddWithValue(":F_NETTYPE_ID", (object)netTypeId);
+                ps.AddWithValue(":F_PLAT_ID", platId);
+                ps.AddWithValue(":F_NETTYPE_ID", netTypeId);
             }, null, Utility.GetDataSourceKey(platId));
 
             Common.CacheManager<NetType>.Instance.Set(cacheKey ,result, 1, Common.ExpireType.Never);
@@ -70,9 +70,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             List<NetType> value = Common.CacheManager<List<NetType>>.Instance.Get(cacheKey);
             if (value != null) return value;
 
-            List<NetType> Results = LiteDB.ExecuteAndGetInstanceList<NetType>("SELECT * FROM  T_TPM_NETTYPE", new RecordMapper<NetType>(OnNetTypeRecordMapper), null, null, Utility.GetDataSourceKey(platId));
-            Common.CacheManager<List<NetType>>.Instance.Set(cacheKey, Results, 1, Common.ExpireType.Never);
-            return Results;
+            List<NetType> results = LiteDB.ExecuteAndGetInstanceList<NetType>("SELECT * FROM  T_TPM_NETTYPE", new RecordMapper<NetType>(OnNetTypeRecordMapper), null, null, Utility.GetDataSourceKey(platId));
+            Common.CacheManager<List<NetType>>.Instance.Set(cacheKey, results, 1, Common.ExpireType.Never);
+            return results;
         }
 
         internal static bool ModifyNetType(int platId, NetType netType)
@@ -80,9 +80,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             string sql = @"update T_TPM_NETTYPE set F_NETTYPE_NAME=:F_NETTYPE_NAME,F_ACCESS_GATE_HOST=:F_ACCESS_GATE_HOST where F_NETTYPE_ID=:F_NETTYPE_ID";
             return LiteDB.ExecuteNonQuery(sql, ps =>
             {
-                ps.AddWithValue("F_NETTYPE_NAME", (object)(netType.NetTypeName ?? ""));
-                ps.AddWithValue("F_ACCESS_GATE_HOST", (object)(netType.AccessGateHost ?? ""));
-                ps.AddWithValue("F_NETTYPE_ID", (object)netType.NetTypeId);
+                ps.AddWithValue("F_NETTYPE_NAME", netType.NetTypeName ?? "");
+                ps.AddWithValue("F_ACCESS_GATE_HOST", netType.AccessGateHost ?? "");
+                ps.AddWithValue("F_NETTYPE_ID", netType.NetTypeId);
             }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
         internal static bool InstallNetTypeGateHost(int platId, string lanIp, string wanIp, string webPort)
@@ -90,9 +90,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             string sql = "update T_TPM_NETTYPE set F_ACCESS_GATE_HOST=REPLACE(REPLACE(REPLACE(F_ACCESS_GATE_HOST,'$MasterServerLanIp$',:F_LAN_IP),'$MasterServerWanIp$',:F_WAN_IP),'$MasterServerWebPort$', :F_WEB_PORT)";
             return LiteDB.ExecuteNonQuery(sql, ps =>
             {
-                ps.AddWithValue("F_LAN_IP", (object)lanIp);
-                ps.AddWithValue("F_WAN_IP", (object)wanIp);
-                ps.AddWithValue("F_WEB_PORT", (object)webPort);
+                ps.AddWithValue("F_LAN_IP", lanIp);
+                ps.AddWithValue("F_WAN_IP", wanIp);
+                ps.AddWithValue("F_WEB_PORT", webPort);
             }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
         internal static bool DeleteNetType(int platId, int netTypeId)
@@ -100,7 +100,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             string sql = @"delete FROM T_TPM_NETTYPE where F_NETTYPE_ID=:F_NETTYPE_ID";
             return LiteDB.ExecuteNonQuery(sql, ps =>
             {
-                ps.AddWithValue("F_NETTYPE_ID", (object)netTypeId);
+                ps.AddWithValue("F_NETTYPE_ID", netTypeId);
             }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
 
@@ -125,9 +125,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
             return LiteDB.ExecuteNonQuery(sql, ps =>
             {
-                ps.AddWithValue("F_NETTYPE_ID", (object)netType.NetTypeId);
-                ps.AddWithValue("F_NETTYPE_NAME", (object)netType.NetTypeName);
-                ps.AddWithValue("F_ACCESS_GATE_HOST", (object)netType.AccessGateHost);
+                ps.AddWithValue("F_NETTYPE_ID", netType.NetTypeId);
+                ps.AddWithValue("F_NETTYPE_NAME", netType.NetTypeName);
+                ps.AddWithValue("F_ACCESS_GATE_HOST", netType.AccessGateHost);
             }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
     }

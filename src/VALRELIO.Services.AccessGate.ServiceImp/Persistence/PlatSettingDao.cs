@@ -11,9 +11,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         public static PlatSetting GetPlatSetting(int platId, int? netType)
         {
             string platSettingKey = string.Format("{0}_{1}", platId, netType);
-            PlatSetting Instance = CacheManager<PlatSetting>.Instance.Get(platSettingKey);
-            if (Instance != null)
-                return Instance;
+            PlatSetting cached = CacheManager<PlatSetting>.Instance.Get(platSettingKey);
+            if (cached != null)
+                return cached;
 
             string strsql = @"SELECT * FROM T_TPM_PLAT_SETTING where F_PLAT_ID=:F_PLAT_ID;
 

@@ -11,7 +11,6 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 {
     internal class ProductDao
     {
-        static RecordMapper<XmlVersionInfo> dnVersionMapper;
         /// <summary>
         /// 获取xml配置的dn的版本信息
         /// </summary>
@@ -27,7 +26,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 return xmlVersion;
             }
 
-            xmlVersion = LiteDB.ExecuteAndGetInstance<XmlVersionInfo>("SELECT TOP 1 a.F_VERSION,b.F_UPDATE_VERSION FROM T_TPM_PRODUCT AS a JOIN T_TPM_PRODUCT_UPDATES AS b On a.F_CODE=b.F_PRODUCT_CODE WHERE F_CODE=:F_CODE ORDER BY F_UPDATE_TIME DESC\r\n                ",
+            xmlVersion = LiteDB.ExecuteAndGetInstance<XmlVersionInfo>("SELECT TOP 1 a.F_VERSION,b.F_UPDATE_VERSION FROM T_TPM_PRODUCT AS a JOIN T_TPM_PRODUCT_UPDATES AS b On a.F_CODE=b.F_PRODUCT_CODE WHERE F_CODE=:F_CODE ORDER BY F_UPDATE_TIME DESC",
                                                                 OnDNVersionMappers,
                                                                 a => { a.AddWithValue(":F_CODE", strCode); },
                                                                 null,
@@ -60,30 +59,30 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             doc.Load(path);
             XmlElement xe = doc.DocumentElement;
             VersionInfo vi = new VersionInfo();
-            foreach (XmlNode odn in xe.ChildNodes)
+            foreach (XmlNode node in xe.ChildNodes)
             {
                 XmlVersionInfo xv = new XmlVersionInfo();
-                xv.ID = Convert.ToInt32(odn.Attributes["ID"].Value);
-                xv.Name = odn.Attributes["Name"].Value;
-                xv.Code = odn.Attributes["Code"].Value;
-                xv.Version = odn.Attributes["Version"].Value;
-                xv.NewVersion = odn.Attributes["LastUpdateVersion"].Value;
-                xv.Flage = HasUpdateRecordByCode(odn.Attributes["Code"].Value, platId);
+                xv.ID = Convert.ToInt32(node.Attributes["ID"].Value);
+                xv.Name = node.Attributes["Name"].Value;
+                xv.Code = node.Attributes["Code"].Value;
+                xv.Version = node.Attributes["Version"].Value;
+                xv.NewVersion = node.Attributes["LastUpdateVersion"].Value;
+                xv.Flage = HasUpdateRecordByCode(node.Attributes["Code"].Value, platId);
                 try
                 {
-                    if (odn.Attributes["LastUpdateTime"].Value != "" && odn.Attributes["LastUpdateTime"].Value != null)
+                    if (node.Attributes["LastUpdateTime"].Value != "" && node.Attributes["LastUpdateTime"].Value != null)
                     {
-                        xv.UpdateTime = Convert.ToDateTime(odn.Attributes["LastUpdateTime"].Value).ToShortDateString();
+                        xv.UpdateTime = Convert.ToDateTime(node.Attributes["LastUpdateTime"].Value).ToShortDateString();
                     }
                 }
                 catch
                 {
                     xv.UpdateTime = "";
                 }
-                XmlVersionInfo dbVersion = GetXmlVersionInfoService(odn.Attributes["Code"].Value, platId);
+                XmlVersionInfo dbVersion = GetXmlVersionInfoService(node.Attributes["Code"].Value, platId);
                 if (dbVersion != null)
                 {
-                    if (dbVersion.Version != odn.Attributes["Version"].Value || dbVersion.NewVersion != odn.Attributes["LastUpdateVersion"].Value)
+                    if (dbVersion.Version != node.Attributes["Version"].Value || dbVersion.NewVersion != node.Attributes["LastUpdateVersion"].Value)
                     {
                         DBVersionInfo dbv = new DBVersionInfo();
                         dbv.DBVersion = dbVersion.Version;

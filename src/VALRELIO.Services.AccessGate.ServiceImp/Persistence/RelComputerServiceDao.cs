@@ -9,98 +9,96 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
     using System.Data;
     internal class RelComputerServiceDao
     {
-        static RecordMapper<RelComputerService> _ReMapperFunc;
-
-        internal static List<ServiceInterface.Model.RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType = null)
+        internal static List<RelComputerService> GetRelComputerServiceByServiceId(int platId, string serviceId, int? netType = null)
         {
             string key = string.Format("{0}_{1}_{2}",platId,serviceId,netType);
-            List<ServiceInterface.Model.RelComputerService> _cacheData = CacheManager<List<ServiceInterface.Model.RelComputerService>>.Instance.Get(key);
-            if (_cacheData != null)
+            List<RelComputerService> cacheData = CacheManager<List<RelComputerService>>.Instance.Get(key);
+            if (cacheData != null)
             {
-                return _cacheData;
+                return cacheData;
             }
 
-            List<ServiceInterface.Model.RelComputerService> Results = LiteDB.ExecuteAndGetInstanceList<ServiceInterface.Model.RelComputerService>
+            List<RelComputerService> results = LiteDB.ExecuteAndGetInstanceList<RelComputerService>
                       ("SELECT * FROM T_TPM_REL_COMPUTER_SERVICE WHERE F_SERVICE_ID=:F_SERVICE_ID AND F_PLAT_ID=:F_PLAT_ID;",
                       OnRelRecordMappers, a =>
                       {
                           a.AddWithValue(":F_SERVICE_ID", serviceId);
                           a.AddWithValue(":F_PLAT_ID", platId);
                       }, null, Utility.GetDataSourceKey(platId));
-            if (Results != null)
+            if (results != null)
             {
-                Results.ForEach(q => {
+                results.ForEach(q => {
                     q.PlatId = platId;
                     q.RelServiceNetType= RelServiceNetTypeDao.GetRelServiceNetTypeByServiceRelId(platId, q.RelId,netType);
                 });
             }
 
-             CacheManager<List<ServiceInterface.Model.RelComputerService>>.Instance.Set(key, Results, 1, ExpireType.Min);
-            return Results;
+             CacheManager<List<RelComputerService>>.Instance.Set(key, results, 1, ExpireType.Min);
+            return results;
         }
-        internal static List<ServiceInterface.Model.RelComputerService> ListRelComputerService(int platId,int?netType)
+        internal static List<RelComputerService> ListRelComputerService(int platId,int?netType)
         {
             string key = string.Format("{0}_{1}_{2}", platId, 0, netType);
-            List<ServiceInterface.Model.RelComputerService> _cacheData = CacheManager<List<ServiceInterface.Model.RelComputerService>>.Instance.Get(key);
-            if (_cacheData != null)
+            List<RelComputerService> cacheData = CacheManager<List<RelComputerService>>.Instance.Get(key);
+            if (cacheData != null)
             {
-                return _cacheData;
+                return cacheData;
             }
 
 
-            List<ServiceInterface.Model.RelComputerService> Results = LiteDB.ExecuteAndGetInstanceList<ServiceInterface.Model.RelComputerService>
+            List<RelComputerService> results = LiteDB.ExecuteAndGetInstanceList<RelComputerService>
                  ("SELECT * FROM T_TPM_REL_COMPUTER_SERVICE WHERE F_PLAT_ID=:F_PLAT_ID;",
                  OnRelRecordMappers, a =>
                  {
                     a.AddWithValue(":F_PLAT_ID", platId);
                 }, null, Utility.GetDataSourceKey(platId));
-            if (Results != null)
+            if (results != null)
             {
-                Results.ForEach(q => {
+                results.ForEach(q => {
                     q.RelServiceNetType = RelServiceNetTypeDao.GetRelServiceNetTypeByServiceRelId(platId, q.RelId, netType);
                     q.PlatId = platId;
                 });
             }
-            CacheManager<List<ServiceInterface.Model.RelComputerService>>.Instance.Set(key, Results, 1, ExpireType.Min);
-            return Results;
+            CacheManager<List<RelComputerService>>.Instance.Set(key, results, 1, ExpireType.Min);
+            return results;
         }
-        static void OnRelRecordMappers(System.Data.IDataReader r, RelComputerService t)
+        static void OnRelRecordMappers(IDataReader r, RelComputerService t)
         {
-            t.RelId = GSqlExtend.Get<string>(r, "F_REL_ID");
-            t.PlatId = GSqlExtend.Get<int>(r, "F_PLAT_ID");
-            t.ServiceId = GSqlExtend.Get<string>(r, "F_SERVICE_ID");
-            t.ComputerId = GSqlExtend.Get<string>(r, "F_COMPUTER_ID", "");
-            t.ListenPort = GSqlExtend.Get<int>(r, "F_LISTEN_PORT");
-            t.IsOpen = GSqlExtend.Get<int>(r, "F_IS_OPEN") == 1;
-            t.RunStatus = (RunProcessedStatus)GSqlExtend.Get<int>(r, "F_RUNSTATUS");
+            t.RelId = r.Get<string>("F_REL_ID");
+            t.PlatId = r.Get<int>("F_PLAT_ID");
+            t.ServiceId = r.Get<string>("F_SERVICE_ID");
+            t.ComputerId = r.Get<string>("F_COMPUTER_ID", "");
+            t.ListenPort = r.Get<int>("F_LISTEN_PORT");
+            t.IsOpen = r.Get<int>("F_IS_OPEN") == 1;
+            t.RunStatus = (RunProcessedStatus)r.Get<int>("F_RUNSTATUS");
         }
 
         internal static RelComputerService GetRelComputerService(int platId, string relId)
         {
             string sql = @"SELECT * FROM T_TPM_REL_COMPUTER_SERVICE WHERE F_REL_ID=:F_REL_ID;
                       SELECT * FROM T_TPM_RELSERVICE_NETTYPE WHERE F_REL_ID=:F_REL_ID";
-            var Result = LiteDB.ExecuteAndGetInstance<RelComputerService>(sql
+            var result = LiteDB.ExecuteAndGetInstance<RelComputerService>(sql
                 , new RecordMapper<RelComputerService>[] {
                     OnRelRecordMappers,
                     (r,t)=>{
-                        t.RelServiceNetType.Add(new ServiceInterface.Model.RelServiceNetType{
-                        RelNetTypeId= GSqlExtend.Get<string>(r,"F_REL_TYPEID"),
-                        RelId=GSqlExtend.Get<string>(r,"F_REL_ID"),
-                        NetTypeId=GSqlExtend.Get<int>(r,"F_NETTYPE_ID"),
-                        InstanceAddress=GSqlExtend.Get<string>(r,"F_INSTANCE_ADDRESS"),
-                        InstancePort=GSqlExtend.Get<int?>(r,"F_INSTANCE_PORT"),
-                        Enabled=GSqlExtend.Get<int>(r,"F_ENABLED")==1,
-                        AddTime=GSqlExtend.Get<DateTime>(r,"F_ADD_TIME"),
-                        ModifyTime=GSqlExtend.Get<DateTime>(r,"F_MODIFY_TIME")
+                        t.RelServiceNetType.Add(new RelServiceNetType{
+                        RelNetTypeId= r.Get<string>("F_REL_TYPEID"),
+                        RelId=r.Get<string>("F_REL_ID"),
+                        NetTypeId=r.Get<int>("F_NETTYPE_ID"),
+                        InstanceAddress=r.Get<string>("F_INSTANCE_ADDRESS"),
+                        InstancePort=r.Get<int?>("F_INSTANCE_PORT"),
+                        Enabled=r.Get<int>("F_ENABLED")==1,
+                        AddTime=r.Get<DateTime>("F_ADD_TIME"),
+                        ModifyTime=r.Get<DateTime>("F_MODIFY_TIME")
                         });
                     }
                 }, a =>
                 {
                     a.AddWithValue("F_REL_ID", relId);
                 },null, Utility.GetDataSourceKey(platId));
-            Result.PlatId = platId;
-            Result.ServiceComputer = ServiceComputerDao.GetServiceComputer(platId, Result.ComputerId);
-            return Result;
+            result.PlatId = platId;
+            result.ServiceComputer = ServiceComputerDao.GetServiceComputer(platId, result.ComputerId);
+            return result;
         }
 
         internal static string CheckRelComputerServiceExist(int platId, string serviceId, string computerId)
@@ -123,7 +121,7 @@ WHERE F_SERVICE_ID=s.F_SERVICE_ID AND F_REL_ID=:F_REL_ID)", a =>
             return result == "1";
         }
 
-        internal static bool AddRelComputerService(int platId, ServiceInterface.Model.RelComputerService relComputerService)
+        internal static bool AddRelComputerService(int platId, RelComputerService relComputerService)
         {
             return LiteDB.ExecuteNonQuery(@"INSERT INTO T_TPM_REL_COMPUTER_SERVICE
                     (F_REL_ID,F_PLAT_ID,F_SERVICE_ID,F_COMPUTER_ID,F_LISTEN_PORT,F_IS_OPEN,F_RUNSTATUS)
@@ -141,22 +139,22 @@ WHERE F_SERVICE_ID=s.F_SERVICE_ID AND F_REL_ID=:F_REL_ID)", a =>
         }
         internal static bool ChangeRelComputerService(int platId, string relId, bool isOpen, RunProcessedStatus? runProcessedStatus=null)
         {
-            int fRunstatus = 0;
+            int runStatus = 0;
             if (runProcessedStatus.HasValue)
             {
-                fRunstatus = (int)runProcessedStatus.Value;
+                runStatus = (int)runProcessedStatus.Value;
 
             }
             else
             {
-                fRunstatus = isOpen ? 1 : 3;
+                runStatus = (int)(isOpen ? RunProcessedStatus.Running : RunProcessedStatus.NonWork);
             }
             return LiteDB.ExecuteNonQuery("UPDATE T_TPM_REL_COMPUTER_SERVICE SET F_IS_OPEN=:F_IS_OPEN,F_RUNSTATUS=:F_RUNSTATUS WHERE F_REL_ID=:F_REL_ID",
                      a =>
                      {
                          a.AddWithValue("F_REL_ID", relId);
                          a.AddWithValue("F_IS_OPEN", isOpen?1:0);
-                         a.AddWithValue("F_RUNSTATUS", fRunstatus);
+                         a.AddWithValue("F_RUNSTATUS", runStatus);
                      }, true, null, Utility.GetDataSourceKey(platId))>0;
         }
 
@@ -210,7 +208,7 @@ AND F_COMPUTER_ID=:F_COMPUTER_ID )";
                 if (listenPort.Value == 0)
                      listenPort = null;
             }
-            return LiteDB.ExecuteNonQuery("UPDATE T_TPM_REL_COMPUTER_SERVICE \r\n                SET F_LISTEN_PORT =:F_LISTEN_PORT WHERE F_REL_ID=:F_REL_ID",
+            return LiteDB.ExecuteNonQuery("UPDATE T_TPM_REL_COMPUTER_SERVICE SET F_LISTEN_PORT =:F_LISTEN_PORT WHERE F_REL_ID=:F_REL_ID",
                  a =>
                  {
                      a.AddWithValue("F_REL_ID", relId);

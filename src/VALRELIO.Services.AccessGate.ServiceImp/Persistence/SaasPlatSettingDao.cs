@@ -42,11 +42,10 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <returns></returns>
         public static PlatSetting GetPlatSetting(int platId)
         {
-            var t = LiteDB.ExecuteAndGetInstance<PlatSetting>(
+            return LiteDB.ExecuteAndGetInstance<PlatSetting>(
                 "SELECT * FROM T_TPM_SAAS_PLAT_SETTING where F_PLAT_ID=:F_PLAT_ID",
                 OnRecordMapper,
                 a => a.AddWithValue("F_PLAT_ID", platId));
-            return t;
         }
         /// <summary>
         /// 获取平台配置信息
@@ -57,11 +56,10 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         public static PlatSetting GetPlatSettingByCode(string platCode, int? netType)
         {
             string sql = "SELECT * FROM T_TPM_SAAS_PLAT_SETTING where F_PLAT_CODE=:F_PLAT_CODE;";
-            var t = LiteDB.ExecuteAndGetInstance<PlatSetting>(
+            return LiteDB.ExecuteAndGetInstance<PlatSetting>(
                 sql,
                 new[] { new RecordMapper<PlatSetting>(OnRecordMapper) },
                 a => a.AddWithValue(":F_PLAT_CODE", platCode));
-            return t;
         }
         /// <summary>
         /// 映射数据实体
@@ -87,11 +85,10 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <returns></returns>
         public static PlatSetting GetPlatSettingByName(string platName)
         {
-            var t = LiteDB.ExecuteAndGetInstance<PlatSetting>(
+            return LiteDB.ExecuteAndGetInstance<PlatSetting>(
                 "SELECT * FROM T_TPM_SAAS_PLAT_SETTING where F_PLAT_NAME=:F_PLAT_NAME",
                 OnRecordMapper,
                 a => a.AddWithValue("F_PLAT_NAME", platName));
-            return t;
         }
         /// <summary>
         /// 获取平台配置信息bycode
@@ -128,10 +125,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <returns></returns>
         public static List<PlatSetting> ListPlatSetting()
         {
-            var t = LiteDB.ExecuteAndGetInstanceList<PlatSetting>(
+            return LiteDB.ExecuteAndGetInstanceList<PlatSetting>(
                 "SELECT * FROM T_TPM_SAAS_PLAT_SETTING",
                 OnRecordMapper);
-            return t;
         }
     }
 }

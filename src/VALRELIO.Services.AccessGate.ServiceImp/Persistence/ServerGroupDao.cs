@@ -18,8 +18,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
             string sql = @"SELECT * FROM T_TPM_SERVER_GROUP WHERE F_PLAT_ID=:F_PLAT_ID AND F_GROUP_ID=:F_GROUP_ID;
 
-                 SELECT * FROM T_TPM_SERVICE_COMPUTER cump WHERE cump.F_GROUP_ID is not null AND EXISTS(
-                    SELECT 0 FROM T_TPM_SERVER_GROUP g WHERE g.F_GROUP_ID=:F_GROUP_ID AND g.F_PLAT_ID=:F_PLAT_ID AND g.F_GROUP_ID=cump.F_GROUP_ID)
+                 SELECT * FROM T_TPM_SERVICE_COMPUTER comp WHERE comp.F_GROUP_ID is not null AND EXISTS(
+                    SELECT 0 FROM T_TPM_SERVER_GROUP g WHERE g.F_GROUP_ID=:F_GROUP_ID AND g.F_PLAT_ID=:F_PLAT_ID AND g.F_GROUP_ID=comp.F_GROUP_ID)
                 ";
 
             t = LiteDB.ExecuteAndGetInstance<ServerGroup>(

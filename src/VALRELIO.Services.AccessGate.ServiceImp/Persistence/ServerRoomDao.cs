@@ -9,7 +9,6 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 {
     internal class ServerRoomDao
     {
-        private static RecordMapper<ServerRoom> OnServerRoomRecordMapper2;
         public static ServerRoom GetServerRoom(int platId, string roomId)
         {
             var key = string.Format("{0}_{1}", platId, roomId);
@@ -25,7 +24,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 sql,
                 new[]
                 {
-                    new RecordMapper<ServerRoom>(OnNetTypeRecordMapper),
+                    new RecordMapper<ServerRoom>(OnServerRoomRecordMapper),
                     new RecordMapper<ServerRoom>((r, room) =>
                     {
                         room.ServiceComputers.Add(new ServiceComputer
@@ -54,11 +53,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
             return t;
         }
-        private static void OnNetTypeRecordMapper(IDataReader a, ServerRoom b)
+        private static void OnServerRoomRecordMapper(IDataReader a, ServerRoom b)
         {
             b.RoomId = a.Get<string>("F_ROOM_ID");
-            b.RoomName = a.Get<string>("F_ROOM_NAME"); ;
-            b.Rack = a.Get<string>("F_RACK"); ;
+            b.RoomName = a.Get<string>("F_ROOM_NAME");
+            b.Rack = a.Get<string>("F_RACK");
         }
         internal static List<ServerRoom> GetServerRoomList(int platId)
         {
@@ -69,7 +68,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             //1.获取所有机房
             t = LiteDB.ExecuteAndGetInstanceList<ServerRoom>(
                 "SELECT * FROM  T_TPM_SERVER_ROOM",
-                (OnNetTypeRecordMapper),
+                OnServerRoomRecordMapper,
                 dataSourceName: Utility.GetDataSourceKey(platId)
                 );
 

@@ -13,7 +13,6 @@ using System.ServiceModel;
 
 namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 {
-    using ParameterMapper = ParameterMapper;
     class ServiceComputerDao
     {
 
@@ -22,8 +21,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// </summary>
         internal static int GetCurrentComputerCount(int platId)
         {
-            int size = int.Parse(LiteDB.ExecuteScalar<string>("Select Count(-1) From T_TPM_SERVICE_COMPUTER",dataSourceName: Utility.GetDataSourceKey(platId)));
-            return size;
+            return int.Parse(LiteDB.ExecuteScalar<string>("Select Count(-1) From T_TPM_SERVICE_COMPUTER",dataSourceName: Utility.GetDataSourceKey(platId)));
         }
         /// <summary>
         /// 返回指定ComputerId对象的一个ServiceComputer对象实例。
@@ -41,8 +39,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
             string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER WHERE F_COMPUTER_ID=:F_COMPUTER_ID;
 
-                SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_COMPUTER compu
-                WHERE compu.F_COMPUTER_ID=rel.F_COMPUTER_ID AND compu.F_COMPUTER_ID=:F_COMPUTER_ID
+                SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_COMPUTER comp
+                WHERE comp.F_COMPUTER_ID=rel.F_COMPUTER_ID AND comp.F_COMPUTER_ID=:F_COMPUTER_ID
                 ";
 
             result = LiteDB.ExecuteAndGetInstance<ServiceComputer>(SQL,
@@ -86,7 +84,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 OnServiceComputerRecordMapper,
                 parameterMapper: a =>
                 {
-                    a.AddWithValue(":F_SERVER_TYPE", 0);
+                    a.AddWithValue(":F_SERVER_TYPE", ServerType.Master.ToInt());
                 }
                , dataSourceName: Utility.GetDataSourceKey(platId)
                 );
@@ -145,8 +143,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 
             string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER WHERE F_SERVER_NAME=:F_SERVER_NAME;
 
-                SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_COMPUTER compu
-                WHERE compu.F_COMPUTER_ID=rel.F_COMPUTER_ID AND compu.F_SERVER_NAME=:F_SERVER_NAME
+                SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_COMPUTER comp
+                WHERE comp.F_COMPUTER_ID=rel.F_COMPUTER_ID AND comp.F_SERVER_NAME=:F_SERVER_NAME
                 ";
 
             result = LiteDB.ExecuteAndGetInstance<ServiceComputer>(SQL,
@@ -196,7 +194,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             t.ComputerId = r.Get<string>("F_COMPUTER_ID");
             t.RoomId = r.Get<string>("F_ROOM_ID");
             t.ServerType = (ServerType)(r.Get<int>("F_SERVER_TYPE"));
-            t.IsCluster = r.Get<int>("F_IS_CLUSTER") == 1 ? true : false;
+            t.IsCluster = r.Get<int>("F_IS_CLUSTER") == 1;
             t.ParentId = r.Get<string>("F_PARENT_ID");
             t.ServerName = r.Get<string>("F_SERVER_NAME");
             t.ServerAlias = r.Get<string>("F_SERVER_ALIAS");
@@ -228,8 +226,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 return result;
             }
 
-            string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER cump WHERE EXISTS(
-            SELECT 0 FROM T_TPM_REL_COMPUTER_SERVICE ser WHERE cump.F_COMPUTER_ID =ser.F_COMPUTER_ID AND F_PLAT_ID=:F_PLAT_ID)
+            string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER comp WHERE EXISTS(
+            SELECT 0 FROM T_TPM_REL_COMPUTER_SERVICE ser WHERE comp.F_COMPUTER_ID =ser.F_COMPUTER_ID AND F_PLAT_ID=:F_PLAT_ID)
             ";
 
             result = LiteDB.ExecuteAndGetInstanceList<ServiceComputer>(SQL, OnServiceComputerRecordMapper,
@@ -276,9 +274,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         }
 
 
-        public static List<ServiceComputer> ListServiceComputerByServerId(int platId,string serverId)
+        public static List<ServiceComputer> ListServiceComputerByServiceId(int platId,string serviceId)
         {
-            string cacheKey = string.Format("{0}_{1}_", platId,serverId);
+            string cacheKey = string.Format("{0}_{1}_", platId,serviceId);
             var result = CacheManager<List<ServiceComputer>>.Instance.Get(cacheKey);
 
             if (result != null)
@@ -293,7 +291,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             result = LiteDB.ExecuteAndGetInstanceList<ServiceComputer>(SQL, OnServiceComputerRecordMapper,
                 parameterMapper: a =>
                 {
-                    a.AddWithValue(":F_SERVICE_ID", serverId);
+                    a.AddWithValue(":F_SERVICE_ID", serviceId);
                     a.AddWithValue(":F_PLAT_ID", platId);
 
                 }
@@ -418,8 +416,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// </summary>
         public static bool DeleteServiceComputer(int platId,string[] computerId)
         {
-            ///如果是虚拟机删除，解除父子机关系、解除子机与服务关系、删除机器信息
-            ///如果是服务器机器删除，解除服务关系,服务删除，仅删除机器信息
+            //如果是虚拟机删除，解除父子机关系、解除子机与服务关系、删除机器信息
+            //如果是服务器机器删除，解除服务关系,服务删除，仅删除机器信息
             string[] names = computerId.Select((id, i) => ":P" + i).ToArray();
             string inList = string.Join(",", names);
             return LiteDB.ExecuteNonQuery(@"UPDATE T_TPM_SERVICE_COMPUTER Set F_PARENT_ID=null where F_PARENT_ID in (" + inList + @");DELETE FROM T_TPM_RELSERVICE_NETTYPE
@@ -448,7 +446,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 return result;
             }
 
-            string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER cump WHERE F_PARENT_ID IS NULL AND ((F_GROUP_ID IS NULL OR F_GROUP_ID='') OR F_GROUP_ID NOT IN (
+            string SQL = @"SELECT * FROM T_TPM_SERVICE_COMPUTER comp WHERE F_PARENT_ID IS NULL AND ((F_GROUP_ID IS NULL OR F_GROUP_ID='') OR F_GROUP_ID NOT IN (
                 SELECT F_GROUP_ID FROM T_TPM_SERVER_GROUP WHERE F_PLAT_ID=:F_PLAT_ID) )
                 ";
 
@@ -600,7 +598,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         private static void OnIMServiceComputerRecordMapper(IDataReader r, IMServiceComputer t)
         {
             t.ComputerId = r.Get<string>("F_COMPUTER_ID");
-            t.IsCluster = r.Get<int>("F_IS_CLUSTER") == 1 ? true : false;
+            t.IsCluster = r.Get<int>("F_IS_CLUSTER") == 1;
             t.ServerName = r.Get<string>("F_SERVER_NAME");
             t.ServerAlias = r.Get<string>("F_SERVER_ALIAS");
             t.RunStatus = (RunProcessedStatus)r.Get<int>("F_RUNSTATUS");

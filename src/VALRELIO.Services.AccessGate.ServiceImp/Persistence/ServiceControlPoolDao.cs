@@ -25,11 +25,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             ParameterMapper ps = delegate(IParameterSet a)
             {
                 a.AddWithValue("F_POOLID", (string.IsNullOrEmpty(pool.PoolId))?Guid.NewGuid().ToString():pool.PoolId);
-                a.AddWithValue("F_REL_ID", (object)pool.RelId);
+                a.AddWithValue("F_REL_ID", pool.RelId);
                 a.AddWithValue("F_TIMETICK_BATCH", (pool.TimeTickBatch<1? DateTime.Now.Ticks:pool.TimeTickBatch));
                 a.AddWithValue("F_OPERATE_FLAG", (int)pool.OperateFlag);
                 a.AddWithValue("F_STATUS", (int)pool.Status);
-                a.AddWithValue("F_OPERATE_NOTE", (object)pool.OperateNote);
+                a.AddWithValue("F_OPERATE_NOTE", pool.OperateNote);
                 a.AddWithValue("GETDATE", DateTime.Now);
             };
             return LiteDB.ExecuteNonQuery(sql, ps, false,null, Utility.GetDataSourceKey(platId)) > 0;
@@ -38,7 +38,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         {
             string ret= LiteDB.ExecuteScalar<string>("select 1 FROM T_TPM_SERVICE_CONTROL_POOL where F_REL_ID=:F_REL_ID and F_OPERATE_FLAG=:F_OPERATE_FLAG and F_STATUS=:F_STATUS", a =>
             {
-                a.AddWithValue("F_REL_ID", (object)relId);
+                a.AddWithValue("F_REL_ID", relId);
                 a.AddWithValue("F_OPERATE_FLAG", (int)operateFlag);
                 a.AddWithValue("F_STATUS",(int)ControlPoolStatus.Waitting);
             },null, Utility.GetDataSourceKey(platId));
@@ -58,11 +58,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                  WHERE F_POOLID=:F_POOLID",
                 a =>
                 {
-                    a.AddWithValue("F_POOLID", (object)pool.PoolId);
-                    a.AddWithValue("F_DONE_TIME", (object)DateTime.Now);
+                    a.AddWithValue("F_POOLID", pool.PoolId);
+                    a.AddWithValue("F_DONE_TIME", DateTime.Now);
                     a.AddWithValue("F_OPERATE_FLAG", (int)pool.OperateFlag);
                     a.AddWithValue("F_STATUS", (int)pool.Status);
-                    a.AddWithValue("F_OPERATE_NOTE", (object)pool.OperateNote);
+                    a.AddWithValue("F_OPERATE_NOTE", pool.OperateNote);
                     
                 }, false,null, Utility.GetDataSourceKey(platId)) > 0;
             if (update)
@@ -93,7 +93,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             return LiteDB.ExecuteNonQuery("DELETE FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_POOLID in (" + string.Join(",", paramNames) + ");",
                 a =>
                 {
-                    for (int i = 0; i < poolId.Length; i++) a.AddWithValue(paramNames[i], (object)poolId[i].Trim('\''));
+                    for (int i = 0; i < poolId.Length; i++) a.AddWithValue(paramNames[i], poolId[i].Trim('\''));
                 }, false, null, Utility.GetDataSourceKey(platId)) > 0;
         }
         internal static bool OverdueTheNodoPools(int platId)
@@ -102,30 +102,28 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 a => {
                     a.AddWithValue("F_STATUS_Overdue", ControlPoolStatus.Overdue.ToInt());
                     a.AddWithValue("F_STATUS", ControlPoolStatus.Waitting.ToInt());
-                    a.AddWithValue("F_DONE_TIME",(object) DateTime.Now);
+                    a.AddWithValue("F_DONE_TIME", DateTime.Now);
                 }, false, null, Utility.GetDataSourceKey(platId))>0;
         }
         internal static List<ServiceControlPool> ListServiceControlPool(int platId)
         {
-            List<ServiceControlPool> Results = LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL ", OnPoolRecordMappers,
+            return LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL ", OnPoolRecordMappers,
                 null,null, Utility.GetDataSourceKey(platId));
-            return Results;
         }
         internal static List<ServiceControlPool> ListServiceControlPool(int platId, ControlPoolStatus status)
         {
-            List<ServiceControlPool> Results = LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_STATUS=:F_STATUS",
+            return LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_STATUS=:F_STATUS",
                 OnPoolRecordMappers,
                 delegate(IParameterSet a) {
                     a.AddWithValue(":F_STATUS", (int)status);
             }, null, Utility.GetDataSourceKey(platId));
-            return Results;
         }
 
         internal static ServiceControlPool GetServiceControlPool(int platId, string poolId)
         {
             return LiteDB.ExecuteAndGetInstance<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_POOLID=:F_POOLID", 
                 OnPoolRecordMappers, delegate(IParameterSet a) {
-                    a.AddWithValue("F_POOLID", (object)poolId);
+                    a.AddWithValue("F_POOLID", poolId);
                 }, null, Utility.GetDataSourceKey(platId));
         }
         internal static long GetMaxPoolBatch(int platId)
@@ -136,24 +134,22 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         }
         internal static List<ServiceControlPool> ListServiceControlPoolByTimeTickBatch(int platId, long timeTickBatch)
         {
-            List<ServiceControlPool> Results = LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_TIMETICK_BATCH=:F_TIMETICK_BATCH",
+            return LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>("SELECT * FROM T_TPM_SERVICE_CONTROL_POOL WHERE F_TIMETICK_BATCH=:F_TIMETICK_BATCH",
              OnPoolRecordMappers, delegate (IParameterSet a) {a.AddWithValue(":F_TIMETICK_BATCH", timeTickBatch); }, null, Utility.GetDataSourceKey(platId));
-            return Results;
         }
         internal static List<ServiceControlPool> ListNewestServiceControlPoolByStatus(int platId, ControlPoolStatus status)
         {
-            List<ServiceControlPool> Results = LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>(@"select * from T_TPM_SERVICE_CONTROL_POOL
+            return LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>(@"select * from T_TPM_SERVICE_CONTROL_POOL
                     where F_STATUS=:F_STATUS AND F_TIMETICK_BATCH in(
 	                    SELECT max(F_TIMETICK_BATCH) maxBATCH
 	                    from T_TPM_SERVICE_CONTROL_POOL where F_STATUS=:F_STATUS group by F_REL_ID --order by maxBATCH DESC
                     )", OnPoolRecordMappers, delegate (IParameterSet a) { a.AddWithValue(":F_STATUS", (int)status); },null, Utility.GetDataSourceKey(platId));
-            return Results;
         }
         
         internal static List<ServiceControlPool> ListPowerDependServicePoolByStatus(int platId, string poolId, ControlPoolStatus status)
         {
             //查电源依赖项是否是已经处理了的，如果处理了就能工作，否则稍后工作
-            List<ServiceControlPool> Results = LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>(@"	SELECT * FROM T_TPM_SERVICE_CONTROL_POOL spool 
+            return LiteDB.ExecuteAndGetInstanceList<ServiceControlPool>(@"	SELECT * FROM T_TPM_SERVICE_CONTROL_POOL spool 
 	                INNER JOIN (
 		                SELECT F_REL_ID,t.F_TIMETICK_BATCH FROM T_TPM_REL_COMPUTER_SERVICE trcs
 		                INNER JOIN (
@@ -163,8 +159,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
 	                ) t2 ON t2.F_REL_ID=spool.F_REL_ID --AND spool.F_TIMETICK_BATCH=t2.F_TIMETICK_BATCH --限制本批次内的依赖项
 	                WHERE spool.F_STATUS =:F_STATUS
                 ", 
-                OnPoolRecordMappers, delegate (IParameterSet a) { a.AddWithValue(":F_STATUS", (int)status);a.AddWithValue(":F_POOLID", (object)poolId); }, null, Utility.GetDataSourceKey(platId));
-            return Results;
+                OnPoolRecordMappers, delegate (IParameterSet a) { a.AddWithValue(":F_STATUS", (int)status);a.AddWithValue(":F_POOLID", poolId); }, null, Utility.GetDataSourceKey(platId));
         }
         static void OnPoolRecordMappers(IDataReader r, ServiceControlPool t) {
             t.PoolId = r.Get<string>("F_POOLID");

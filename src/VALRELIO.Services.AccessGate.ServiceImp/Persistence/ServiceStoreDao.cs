@@ -25,11 +25,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
             if (result != null)
                 return result;
 
-            string S = @"SELECT * FROM T_TPM_SERVICE_STORE WHERE F_SERVICE_ID=:F_SERVICE_ID;
+            string sql = @"SELECT * FROM T_TPM_SERVICE_STORE WHERE F_SERVICE_ID=:F_SERVICE_ID;
 
                 SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_STORE store
                 WHERE store.F_SERVICE_ID=rel.F_SERVICE_ID AND rel.F_PLAT_ID=:F_PLAT_ID AND store.F_SERVICE_ID=:F_SERVICE_ID;";
-            RecordMapper<ServiceStore>[] hah = new RecordMapper<ServiceStore>[]{
+            RecordMapper<ServiceStore>[] mappers = new RecordMapper<ServiceStore>[]{
 
                 new RecordMapper<ServiceStore>(OnServiceStoreRecordMappers),
                 (record, t) =>
@@ -47,8 +47,8 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 }
             };
 
-            result =VALRELIO.Services.GSqlWraper.LiteDB.ExecuteAndGetInstance<ServiceStore>(S,
-                hah, ap =>
+            result = LiteDB.ExecuteAndGetInstance<ServiceStore>(sql,
+                mappers, ap =>
                 {
                     ap.AddWithValue(":F_SERVICE_ID", serviceId);
                     ap.AddWithValue(":F_PLAT_ID", platId);
@@ -63,24 +63,24 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
         /// <summary>
         /// 根据代码获取服务信息
         /// <param name="platId">平台ID</param>
-        /// <param name="servrceCode">服务ID</param>
+        /// <param name="serviceCode">服务ID</param>
         /// <param name="netType">请求网络类型 0内网  1 外网 null 不区分网络</param>
         /// </summary>
-        internal static ServiceStore GetServiceStoreByCode(int platId, string servrceCode, int? netType)
+        internal static ServiceStore GetServiceStoreByCode(int platId, string serviceCode, int? netType)
         {
-            string cacheKey = string.Format("{0}_{1}_{2}", platId, servrceCode, netType);
+            string cacheKey = string.Format("{0}_{1}_{2}", platId, serviceCode, netType);
             var result = CacheManager<ServiceStore>.Instance.Get(cacheKey);
 
             if (result != null)
                 return result;
 
-            string S = @"SELECT * FROM T_TPM_SERVICE_STORE WHERE F_SERVICE_CODE=:F_SERVICE_CODE;
+            string sql = @"SELECT * FROM T_TPM_SERVICE_STORE WHERE F_SERVICE_CODE=:F_SERVICE_CODE;
 
                 SELECT rel.* FROM T_TPM_REL_COMPUTER_SERVICE rel,T_TPM_SERVICE_STORE store
                 WHERE store.F_SERVICE_ID=rel.F_SERVICE_ID AND rel.F_PLAT_ID=:F_PLAT_ID AND store.F_SERVICE_CODE=:F_SERVICE_CODE";
 
 
-            RecordMapper<ServiceStore>[] hah = new RecordMapper<ServiceStore>[] { new RecordMapper<ServiceStore>(OnServiceStoreRecordMappers),
+            RecordMapper<ServiceStore>[] mappers = new RecordMapper<ServiceStore>[] { new RecordMapper<ServiceStore>(OnServiceStoreRecordMappers),
             (record, t) =>
                 {
                     t.RelComputerService.Add(new RelComputerService()
@@ -96,11 +96,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 }
             };
 
-            result = LiteDB.ExecuteAndGetInstance<ServiceStore>(S,
-               hah,
+            result = LiteDB.ExecuteAndGetInstance<ServiceStore>(sql,
+               mappers,
                 ap =>
                 {
-                    ap.AddWithValue(":F_SERVICE_CODE", servrceCode);
+                    ap.AddWithValue(":F_SERVICE_CODE", serviceCode);
                     ap.AddWithValue(":F_PLAT_ID", platId);
                 }, null, Utility.GetDataSourceKey(platId));
 

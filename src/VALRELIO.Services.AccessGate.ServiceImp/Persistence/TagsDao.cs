@@ -23,7 +23,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
            if (result != null)
                return result;
 
-           string S = @"SELECT * FROM T_TPM_TAGS WHERE upper(F_TAG)=:F_TAG;
+           string sql = @"SELECT * FROM T_TPM_TAGS WHERE upper(F_TAG)=:F_TAG;
 
                  SELECT ss.* FROM  T_TPM_REL_TAG_SERVICE ts,T_TPM_SERVICE_STORE ss
 WHERE ts.F_SERVICE_ID=ss.F_SERVICE_ID 
@@ -32,7 +32,7 @@ and exists(select 0 from T_TPM_REL_COMPUTER_SERVICE cs where
 cs.F_SERVICE_ID=ss.F_SERVICE_ID AND cs.F_PLAT_ID=:F_PLAT_ID)
                 ";
 
-           RecordMapper<Tags>[] hah=new RecordMapper<Tags>[]{
+           RecordMapper<Tags>[] mappers=new RecordMapper<Tags>[]{
             (record, instance) =>
                 {
                     instance.Tag = record.Get<string>("F_Tag");
@@ -59,7 +59,7 @@ cs.F_SERVICE_ID=ss.F_SERVICE_ID AND cs.F_PLAT_ID=:F_PLAT_ID)
                 }} ;
 
            
-            result = VALRELIO.Services.GSqlWraper.LiteDB.ExecuteAndGetInstance<Tags>(S,hah
+            result = LiteDB.ExecuteAndGetInstance<Tags>(sql,mappers
                ,ap =>
                {
                    ap.AddWithValue(":F_PLAT_ID", platId);
@@ -90,9 +90,9 @@ cs.F_SERVICE_ID=ss.F_SERVICE_ID AND cs.F_PLAT_ID=:F_PLAT_ID)
             if (instanceList != null)
                 return instanceList;
 
-            string S = "SELECT * FROM  T_TPM_TAGS";
+            string sql = "SELECT * FROM  T_TPM_TAGS";
 
-            instanceList = LiteDB.ExecuteAndGetInstanceList<Tags>(S, (record, instance) =>
+            instanceList = LiteDB.ExecuteAndGetInstanceList<Tags>(sql, (record, instance) =>
             {
                 instance.Tag = record.Get<string>("F_TAG");
                 instance.TagName = record.Get<string>("F_TAG_NAME");
