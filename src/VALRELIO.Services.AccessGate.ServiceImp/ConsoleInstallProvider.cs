@@ -26,11 +26,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             if (channel != null && channel.State != CommunicationState.Faulted && channel.State != CommunicationState.Closed)
                 return _service;
             if (channel != null) channel.Abort();
-            NetNamedPipeBinding ent = new NetNamedPipeBinding();
-            ent.MaxReceivedMessageSize = int.MaxValue;
-            ent.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+            NetNamedPipeBinding binding = new NetNamedPipeBinding();
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
 
-            return _service = ChannelFactory<IConsoleInstallProvider>.CreateChannel(ent, new EndpointAddress(
+            return _service = ChannelFactory<IConsoleInstallProvider>.CreateChannel(binding, new EndpointAddress(
                     string.Format("net.pipe://localhost/{0}/IConsoleInstall", ConfigConstString.PlatId)));
             #endregion
         }
@@ -143,7 +143,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         {
             ConfigConstString.LocalMachineId = localMachineId;
 
-            VALRELIO.Services.AccessGate.ServiceInterface.Model.ServiceComputer serviceComputer =
+            ServiceComputer serviceComputer =
                 PlatSettingProvider.Instance.GetServiceComputer(ConfigConstString.PlatId, localMachineId);
 
             serviceComputer.ComputerConfigStatus = ComputerConfigStatus.Success;

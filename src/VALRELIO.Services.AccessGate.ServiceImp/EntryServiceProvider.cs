@@ -275,7 +275,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         public PlatInfo ProsessTagService(int platId, string tag, int? netType)
         {
             var platSetting = _platSettingService.GetPlatSetting(platId,netType);
-            var platList = new PlatInfo
+            var platInfo = new PlatInfo
             {
                 ConfigVer = platSetting.ConfigVersion,
                 Deploy = platSetting.DeployType.ToString(),
@@ -296,9 +296,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 {
                     var rscs = _platSettingService.GetService(platId, newVerServiceStore, netType);
                     var rsnt = rscs.RelServiceNetType[0];
-                    platList.UpdateServer.Address = rsnt.InstanceAddress;
-                    platList.UpdateServer.Port = newVerServiceStore.IsNeedPort ? rsnt.InstancePort.ToString() : null;
-                    platList.UpdateServer.Name = newVerServiceStore.ServiceName;
+                    platInfo.UpdateServer.Address = rsnt.InstanceAddress;
+                    platInfo.UpdateServer.Port = newVerServiceStore.IsNeedPort ? rsnt.InstancePort.ToString() : null;
+                    platInfo.UpdateServer.Name = newVerServiceStore.ServiceName;
                 }
                 catch (ServiceNotFoundException) { }
             }
@@ -314,8 +314,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                                     {
                                                         try
                                                         {
-                                                            var serviceStore1 = serviceStore;
-                                                            var service = new Service(serviceStore1.ServiceCode) {Name = serviceStore1.ServiceName};
+                                                            var service = new Service(serviceStore.ServiceCode) {Name = serviceStore.ServiceName};
                                                             var rsct =_platSettingService.GetService(platId, serviceStore, netType);
                                                             if(rsct != null && rsct.IsOpen)
                                                             {
@@ -325,7 +324,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                                                 service.Port = serviceStore.IsNeedPort
                                                                                        ? (rsnt.InstancePort != 0 && rsnt.InstancePort != null? rsnt.InstancePort : rsct.ListenPort).ToString()
                                                                                        : null;
-                                                                platList.Services.Add(service);
+                                                                platInfo.Services.Add(service);
                                                             }
                                                         }
                                                         catch (ServiceNotFoundException) { /* do nothing */}
@@ -335,7 +334,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                     break;
             }
 
-            return platList;
+            return platInfo;
         }
         #endregion
     }

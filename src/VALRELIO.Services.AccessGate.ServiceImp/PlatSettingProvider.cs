@@ -137,13 +137,13 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
       
 
             ArgumentHelper.AssertValuesNotNull(masterServerComputer);
-            string compurerId = computer.ComputerId;
-            if (string.IsNullOrEmpty(compurerId) || new Guid(compurerId) == Guid.Empty)
+            string computerId = computer.ComputerId;
+            if (string.IsNullOrEmpty(computerId) || new Guid(computerId) == Guid.Empty)
             {
-                compurerId = Guid.NewGuid().ToString();
+                computerId = Guid.NewGuid().ToString();
             }
 
-            computer.ComputerId = compurerId;
+            computer.ComputerId = computerId;
             computer.AddTime = DateTime.Now;
             computer.ModifyTime = DateTime.Now;
 
@@ -162,7 +162,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             {
                 List<RelServiceNetType> relNetType = GetRelServiceNetTypeByServiceRelId(platId, a.RelId, null); 
                 RelComputerService rc = new RelComputerService(){
-                  ComputerId= compurerId,ServiceId=a.ServiceId,ListenPort=a.ListenPort
+                  ComputerId= computerId,ServiceId=a.ServiceId,ListenPort=a.ListenPort
                 };
 
                 relsntList = new List<RelServiceNetType>();
@@ -171,7 +171,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                     RelServiceNetType r = relNetType.FirstOrDefault(t => t.NetTypeId == e.NetTypeId);
                     if (r != null)
                     {
-                        RelServiceNetType newSntList = new RelServiceNetType
+                        RelServiceNetType newRelNetType = new RelServiceNetType
                         {
                             NetTypeId = e.NetTypeId,
                             InstanceAddress = r.InstanceAddress,
@@ -179,9 +179,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                         };
                         if (e.NetTypeId == 0)
                         { 
-                            newSntList.InstanceAddress = computer.LocalIP;
+                            newRelNetType.InstanceAddress = computer.LocalIP;
                         }
-                        relsntList.Add(newSntList);
+                        relsntList.Add(newRelNetType);
                     }
                 });
                 rc.RelServiceNetType = relsntList; 
@@ -204,7 +204,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             ArgumentHelper.AssertIsTrue(netType.NetTypeId > 0, "网络环境标识Id必须大于0的值");
             ArgumentHelper.AssertNotEmpty(netType.NetTypeName, "netType.NetTypeName");
 
-            return Persistence. NetTypeDao.AddNetType(platId, netType);
+            return Persistence.NetTypeDao.AddNetType(platId, netType);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
             ArgumentHelper.AssertIsTrue(netTypeId > 0, "网络环境标识Id必须大于0的值");
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.NetTypeDao.DeleteNetType(platId, netTypeId);
+            return Persistence.NetTypeDao.DeleteNetType(platId, netTypeId);
         }
 
         /// <summary>
@@ -309,17 +309,15 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// 通过应用环境获取服务信息
         /// </summary>
         /// <param name="platId">平台编号</param>
-        /// <param name="servrceCode">服务标识</param>
+        /// <param name="serviceCode">服务标识</param>
         /// <param name="netType">网络环境</param>
         /// <returns>服务信息</returns>
-        public ServiceStore GetServiceStoreByCode(int platId, string servrceCode, int? netType)
+        public ServiceStore GetServiceStoreByCode(int platId, string serviceCode, int? netType)
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
-            ArgumentHelper.AssertNotEmpty(servrceCode, "servrceCode");
+            ArgumentHelper.AssertNotEmpty(serviceCode, "serviceCode");
 
-            ServiceStore store = Persistence.ServiceStoreDao.GetServiceStoreByCode(platId, servrceCode, netType);
-
-            return store;
+            return Persistence.ServiceStoreDao.GetServiceStoreByCode(platId, serviceCode, netType);
         }
 
         /// <summary>
@@ -416,7 +414,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             ServiceStore store = GetServiceStoreByCode(platId, serviceName, netType);
             if (store == null)
             {
-                throw new VALRELIO.Services.AccessGate.ServiceInterface.Exceptions.ServiceNotFoundException();
+                throw new ServiceNotFoundException();
             }
             return GetService(platId, store, netType);
         }
@@ -586,7 +584,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
 
                 if (relservice.Count < 1)
                 {
-                    throw new VALRELIO.Services.AccessGate.ServiceInterface.Exceptions.ServiceNotFoundException("没有找到该服务的服务器部署关联信息,");
+                    throw new ServiceNotFoundException("没有找到该服务的服务器部署关联信息,");
                 }
 
                 RelComputerService realServiceData = null;
@@ -644,7 +642,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 }
             }
 
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelComputerServiceDao.UpdateListenPort(platId, relId, listenPort); 
+            return Persistence.RelComputerServiceDao.UpdateListenPort(platId, relId, listenPort); 
         }
 
         /// <summary>
@@ -677,7 +675,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
             ArgumentHelper.AssertNotEmpty(computerId, "computerId");
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.ServiceComputerDao.GetServiceComputer(platId, computerId);
+            return Persistence.ServiceComputerDao.GetServiceComputer(platId, computerId);
         }
 
         /// <summary>
@@ -753,7 +751,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
             ArgumentHelper.AssertNotEmpty(relId, "relId");
 
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelComputerServiceDao.ChangeRelComputerService(platId, relId, isOpen, runProcessedStatus);
+            return Persistence.RelComputerServiceDao.ChangeRelComputerService(platId, relId, isOpen, runProcessedStatus);
         }
 
         /// <summary>
@@ -768,7 +766,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
             ArgumentHelper.AssertNotEmpty(relId, "relId");
 
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelComputerServiceDao.UpdateRunStatus(platId, relId, status);
+            return Persistence.RelComputerServiceDao.UpdateRunStatus(platId, relId, status);
         }
 
         /// <summary>
@@ -857,7 +855,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                         {
                             newRel.RelServiceNetType.Add(new RelServiceNetType
                             {
-                                ModifyTime = System.DateTime.Now,
+                                ModifyTime = DateTime.Now,
                                 Enabled = true,
                                 InstanceAddress = b.InstanceAddress,
                                 InstancePort = b.InstancePort,
@@ -1036,7 +1034,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <returns></returns>
         public bool UpdateRunStatus(int platId, string serviceCode, string computerId, RunProcessedStatus status)
         {
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelComputerServiceDao.UpdateRunStatus(platId, serviceCode, computerId, status);
+            return Persistence.RelComputerServiceDao.UpdateRunStatus(platId, serviceCode, computerId, status);
         }
 
         /// <summary>
@@ -1062,7 +1060,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         public bool ChangeFileStoreStatus(int platId, string storeId, int status)
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.FileStorageDao.ChangeFileStoreStatus(platId, storeId, status);
+            return Persistence.FileStorageDao.ChangeFileStoreStatus(platId, storeId, status);
         }
 
         /// <summary>
@@ -1073,7 +1071,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         public int GetCanBeUsedRelComputerServiceCount(int platId)
         {
             ArgumentHelper.AssertInRange("platId", platId, 1, int.MaxValue);
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelComputerServiceDao.GetCanBeUsedRelComputerServiceCount(platId);
+            return Persistence.RelComputerServiceDao.GetCanBeUsedRelComputerServiceCount(platId);
         }
 
         /// <summary>
@@ -1166,7 +1164,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <returns></returns>
         public List<IpPort> GetServiceAddrByServiceCode(int platId, string serviceCode, int? netType = null)
         {
-            return VALRELIO.Services.AccessGate.ServiceImp.Persistence.RelServiceNetTypeDao.GetServiceAddrByServiceCode(platId,serviceCode, netType);
+            return Persistence.RelServiceNetTypeDao.GetServiceAddrByServiceCode(platId,serviceCode, netType);
         }
     }
 }

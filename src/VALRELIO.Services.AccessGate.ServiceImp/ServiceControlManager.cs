@@ -69,7 +69,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                     if(rel.ComputerId.Equals(localMachineId,StringComparison.InvariantCultureIgnoreCase))
                     {
                         /*本机器，直接处理*/
-                        var serverStore = PlatSettingProvider.Instance.GetServiceStore(platId, rel.ServiceId);
+                        var serviceStore = PlatSettingProvider.Instance.GetServiceStore(platId, rel.ServiceId);
 
                         if(a.OperateFlag==OperateFlag.Nothing)
                         {
@@ -79,14 +79,14 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                             ServiceControlPoolProvider.Instance.Update(platId, a);
                         }
 
-                        if (a.OperateFlag==OperateFlag.StopService&&serverStore!=null)
+                        if (a.OperateFlag==OperateFlag.StopService&&serviceStore!=null)
                         {
                             try
                             {
-                                switch (serverStore.RelyType)
+                                switch (serviceStore.RelyType)
                                 {
                                     case RelyType.WindowsService:
-                                        ServiceController controller = new ServiceController(serverStore.ServiceCode);
+                                        ServiceController controller = new ServiceController(serviceStore.ServiceCode);
                                         if (controller.CanStop && controller.Status != ServiceControllerStatus.Stopped)
 
                                         {
@@ -113,15 +113,15 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                         }                                       
                                         break;
                                     case RelyType.Win32Service:
-                                        if (!_memoryMappedServiceList[platId].ContainsKey(serverStore.ServiceCode))
+                                        if (!_memoryMappedServiceList[platId].ContainsKey(serviceStore.ServiceCode))
                                         {
-                                            var exceptionMust =
+                                            var notFoundMessage =
                                                 String.Format("未找到当前服务标记或者服务代码无效:{0}",
-                                                              serverStore.ServiceCode);
-                                            LoggingWrapper.Write(LogLevel.Warn, exceptionMust);
-                                            throw new ServiceNotFoundException(exceptionMust);
+                                                              serviceStore.ServiceCode);
+                                            LoggingWrapper.Write(LogLevel.Warn, notFoundMessage);
+                                            throw new ServiceNotFoundException(notFoundMessage);
                                         }
-                                        var memoryMappedService = _memoryMappedServiceList[platId][serverStore.ServiceCode];
+                                        var memoryMappedService = _memoryMappedServiceList[platId][serviceStore.ServiceCode];
                               
                                         Process process = null;
 
@@ -135,7 +135,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                             {
                                                 try
                                                 {
-                                                    process = Process.GetProcessById((memoryMappedService.ProcessId.Value));
+                                                    process = Process.GetProcessById(memoryMappedService.ProcessId.Value);
                                                 }
                                                 catch (ArgumentException argumentException)
                                                 {
@@ -175,7 +175,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                      
                                         break;
                                     case RelyType.IISWebsite:
-                                        IISManager.Instance.Stop(ConfigConstString.ServiceName.GetWebsiteNameByServiceName(serverStore.ServiceCode));
+                                        IISManager.Instance.Stop(ConfigConstString.ServiceName.GetWebsiteNameByServiceName(serviceStore.ServiceCode));
                                         break;
                                     case RelyType.Virtual:
                                         /*虚拟型服务属于关系型(父子关系)，无需对自身进行停止处理工作*/
@@ -196,30 +196,30 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                             ServiceControlPoolProvider.Instance.Update(platId, a);
                         }
 
-                        if (a.OperateFlag==OperateFlag.OpenService&&serverStore!=null)
+                        if (a.OperateFlag==OperateFlag.OpenService&&serviceStore!=null)
                         {
                             try
                             {
-                                switch (serverStore.RelyType)
+                                switch (serviceStore.RelyType)
                                 {
                                     case RelyType.WindowsService:
-                                        var cr = new ServiceController(serverStore.ServiceCode);
-                                        if (cr.Status != ServiceControllerStatus.Running)
+                                        var controller = new ServiceController(serviceStore.ServiceCode);
+                                        if (controller.Status != ServiceControllerStatus.Running)
                                         {
-                                            cr.Start();
+                                            controller.Start();
                                         }
                                         break;
                                     case RelyType.Win32Service:
 
-                                        if (!_memoryMappedServiceList[platId].ContainsKey(serverStore.ServiceCode))
+                                        if (!_memoryMappedServiceList[platId].ContainsKey(serviceStore.ServiceCode))
                                           {
-                                              var exceptionMust =
+                                              var notFoundMessage =
                                                   String.Format("未找到当前服务标记或者服务代码无效:{0}",
-                                                                serverStore.ServiceCode);
-                                              LoggingWrapper.Write(LogLevel.Warn, exceptionMust);
-                                              throw new ServiceNotFoundException(exceptionMust);
+                                                                serviceStore.ServiceCode);
+                                              LoggingWrapper.Write(LogLevel.Warn, notFoundMessage);
+                                              throw new ServiceNotFoundException(notFoundMessage);
                                           }
-                                          var  memoryMappedService =  _memoryMappedServiceList[platId][serverStore.ServiceCode];
+                                          var  memoryMappedService =  _memoryMappedServiceList[platId][serviceStore.ServiceCode];
                                         memoryMappedService.DoOperationBehaveSync(OperationBehave.Startup, null,
                                                      (o, s) =>
                                                      {
@@ -240,7 +240,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                                      });
                                         return;
                                     case RelyType.IISWebsite:
-                                        IISManager.Instance.Start(ConfigConstString.ServiceName.GetWebsiteNameByServiceName(serverStore.ServiceCode));
+                                        IISManager.Instance.Start(ConfigConstString.ServiceName.GetWebsiteNameByServiceName(serviceStore.ServiceCode));
                                         break;
                                     case RelyType.Virtual:
                                         /*虚拟型服务属于关系型(父子关系)，无需对自身进行启动处理工作*/
@@ -252,13 +252,13 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                 a.OperateNote = ex.Message + ex.StackTrace;
                                 a.Status = ControlPoolStatus.Fail;
                                 a.DoneTime = DateTime.Now;
-                                ServiceControlPoolProvider.Instance.Update(platId, (a));
+                                ServiceControlPoolProvider.Instance.Update(platId, a);
                                 return;
                             }
                             a.OperateNote = "启动服务";
                             a.Status = ControlPoolStatus.Done;
                             a.DoneTime = DateTime.Now;
-                            ServiceControlPoolProvider.Instance.Update(platId, (a));
+                            ServiceControlPoolProvider.Instance.Update(platId, a);
                             return;
                         }
 
@@ -349,10 +349,10 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                  * 　１ ＝ 关启动－操作 
                  * 　２  =  关停止－操作
                  */
-                Boolean ops = true;
+                Boolean isOpen = true;
                 if (relComputerServiceIds == null || relComputerServiceIds.Length == 0)
                 {
-                    ops = false;
+                    isOpen = false;
                     var list = platSettingService.GetRelComputerServiceByServiceId(platId, serviceId);
                     if (list != null)
                     {
@@ -380,7 +380,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                     );
                                 // 设置状态。
                             }
-                            platSettingService.ChangeRelComputerService(platId, a, ops);
+                            platSettingService.ChangeRelComputerService(platId, a, isOpen);
                         });
 
                 serviceStore.RelComputerService.ForEach(a =>
@@ -426,7 +426,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
 
             ArgumentHelper.AssertValuesNotNull(setting);
 
-            Boolean needPro = false;
+            Boolean needProcess = false;
 
             var timeBatch = DateTime.Now.Ticks;
 
@@ -477,7 +477,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                             OperateFlag = operate,
                             RelId = a.RelId
                         });
-                        needPro = true;
+                        needProcess = true;
                     }
                     else
                     {
@@ -490,12 +490,12 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                   OperateFlag = operate,
                                   RelId = a.RelId
                               });
-                              needPro = true;
+                              needProcess = true;
                         }
                     }
                 }
             });
-            if (needPro)
+            if (needProcess)
             {
                ProcessLocalNodoPool(platId);
             }
@@ -694,9 +694,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
 
                         if (!_memoryMappedServiceList[platId].ContainsKey(serviceStore.ServiceCode))
                         {
-                            var exceptionMust = string.Format("未找到当前服务标记或者服务代码无效:{0}", serviceStore.ServiceCode);
-                            LoggingWrapper.Write(LogLevel.Warn, exceptionMust);
-                            throw new ServiceNotFoundException(exceptionMust);
+                            var notFoundMessage = string.Format("未找到当前服务标记或者服务代码无效:{0}", serviceStore.ServiceCode);
+                            LoggingWrapper.Write(LogLevel.Warn, notFoundMessage);
+                            throw new ServiceNotFoundException(notFoundMessage);
                         }
                         var memoryMappedService = _memoryMappedServiceList[platId][serviceStore.ServiceCode];
 
@@ -715,7 +715,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
 
                         try
                         {
-                            LoggingWrapper.Write(@memoryMappedService.ServiceMapName, LogLevel.Debug,
+                            LoggingWrapper.Write(memoryMappedService.ServiceMapName, LogLevel.Debug,
                                                  String.Format("共享内存状态：{0}[{1}] ProcessId:{2}[{3}] \r\n",
                                                                memoryMappedService.ServiceName,
                                                                memoryMappedService.Status,
@@ -756,14 +756,14 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                             case IISStatus.Running:
                                 if (serviceStore.ServiceCode == ConfigConstString.ServiceName.WebServer)
                                 {
-                                    var wvims = String.Concat("Time=", DateTime.Now);
-                                    var test = HttpData.GetHtml(
+                                    var testData = String.Concat("Time=", DateTime.Now);
+                                    var response = HttpData.GetHtml(
                                         string.Format("http://{0}:{1}/{2}",
                                                       ConfigConstString.MasterServerLanIp,
                                                       ConfigConstString.MasterServerWebPort,
-                                                      ConfigConstString.PlatWebsiteUsableTestPage.TrimStart('/')), wvims, null, null);
+                                                      ConfigConstString.PlatWebsiteUsableTestPage.TrimStart('/')), testData, null, null);
 
-                                    if (test == wvims)
+                                    if (response == testData)
                                     {
                                         result = RunningStatus.UP;
                                     }
@@ -866,9 +866,9 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                 try
                 {
                     PlatSettingProvider platSettingService = PlatSettingProvider.Instance;
-                    ServiceComputer oLocal = platSettingService.GetServiceComputer(platId, computerId);
-                    string ops = String.Format("OperaterType=ResetIIS&platId={0}&computerId={1}", platId, computerId);
-                    HttpData.GetConsoleHandlerHtml(oLocal.LocalIP, oLocal.ConsolPort, ops);
+                    ServiceComputer computer = platSettingService.GetServiceComputer(platId, computerId);
+                    string param = String.Format("OperaterType=ResetIIS&platId={0}&computerId={1}", platId, computerId);
+                    HttpData.GetConsoleHandlerHtml(computer.LocalIP, computer.ConsolPort, param);
                 }
                 catch (Exception)
                 {

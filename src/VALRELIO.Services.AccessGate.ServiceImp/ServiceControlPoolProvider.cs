@@ -115,26 +115,26 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             return ProcessServiceControlPoolList(newestList, servicePoolList, platId);
         }
 
-        List<ServiceControlPool> ProcessServiceControlPoolList(List<ServiceControlPool> newestList, List<ServiceControlPool> _list, int platId )
+        List<ServiceControlPool> ProcessServiceControlPoolList(List<ServiceControlPool> newestList, List<ServiceControlPool> visitedList, int platId )
         {
-            var poollist = new List<ServiceControlPool>();
+            var poolList = new List<ServiceControlPool>();
             if (newestList != null)
             {
                 newestList.ForEach(p =>
                 {
-                    if (_list.Exists(c => c.PoolId == p.PoolId)) { return; };
-                    _list.Add(p);//处理中，依赖回到本池时不再递归
-                    var porList = ServiceControlPoolDao.ListPowerDependServicePoolByStatus(platId, p.PoolId, ControlPoolStatus.Preprocessing);
-                    if (porList != null)
+                    if (visitedList.Exists(c => c.PoolId == p.PoolId)) { return; }
+                    visitedList.Add(p);//处理中，依赖回到本池时不再递归
+                    var powerDependList = ServiceControlPoolDao.ListPowerDependServicePoolByStatus(platId, p.PoolId, ControlPoolStatus.Preprocessing);
+                    if (powerDependList != null)
                     {
-                         p.PowerDependService = ProcessServiceControlPoolList(porList, _list, platId); 
-                        _list.AddRange(porList); 
+                         p.PowerDependService = ProcessServiceControlPoolList(powerDependList, visitedList, platId); 
+                        visitedList.AddRange(powerDependList); 
                     }
-                    _list.Remove(p);
-                    poollist.Add(p);
+                    visitedList.Remove(p);
+                    poolList.Add(p);
                 });
             }
-            return poollist;
+            return poolList;
         }
 
         /// <summary>

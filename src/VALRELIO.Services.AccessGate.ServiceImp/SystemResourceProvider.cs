@@ -71,7 +71,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <param name="serviceCode"></param>
         /// <param name="s"></param>
         /// <returns></returns>
-        private string repaceServicePort(int platId, string serviceCode, string s)
+        private string replaceServicePort(int platId, string serviceCode, string s)
         {
             var cs = s.ToUpper();
             if (cs.Contains("$SERVICEPORT$"))
@@ -93,7 +93,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             {
                 ServiceCode = b.ServiceName,
                 ServiceExeFilePath = b.MemoryMappedAppServiceConfig.Run,
-                ServiceBootArguments = repaceServicePort(platId, b.ServiceName, b.MemoryMappedAppServiceConfig.Param)
+                ServiceBootArguments = replaceServicePort(platId, b.ServiceName, b.MemoryMappedAppServiceConfig.Param)
             });
         }
 
@@ -467,7 +467,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         #region 主服务器
 
         /// <summary>
-        /// 主服务器Gtp.Config内容
+        /// 主服务器Valrelio.config内容
         /// </summary>
         /// <returns></returns>
         public Common.SysConfig.SysConfig GetMasterServerValrelioConfig(int platId, string masterServerLanIp, int webConsolPort)

@@ -24,7 +24,7 @@ namespace VALRELIO.Services.AccessGate.ServiceInterface
         int GetNetTypeByHostName(int platId, string host);
         Tags GetTagService(int platId, string tagLabel);
         ServiceStore GetServiceStore(int platId, string serviceId, int? netType = null);
-        ServiceStore GetServiceStoreByCode(int platId, string servrceCode, int? netType);
+        ServiceStore GetServiceStoreByCode(int platId, string serviceCode, int? netType);
         List<ServiceStore> GetServiceStoreList(int platId);
         List<ServiceStore> ListServiceStoreList(int platId);
         List<ServiceStore> GetServiceStoreListByComputerId(int platId, string computerId);
