@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ServiceImp.Tests
 {
-    /// <summary>Entry routing through EntryServiceProvider (issue 8).</summary>
+    /// <summary>Entry routing through EntryServiceProvider.</summary>
     public class EntryServiceTests
     {
         static EntryServiceProvider E => EntryServiceProvider.Instance;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ServiceImp.Tests
 {
-    /// <summary>Platform settings, SaaS settings, install steps and Utility (issue 3).</summary>
+    /// <summary>Platform settings, SaaS settings, install steps and Utility.</summary>
     public class PlatformSettingsTests
     {
         private static SaasPlatSettingProvider Saas => SaasPlatSettingProvider.Instance;

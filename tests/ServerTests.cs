@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ServiceImp.Tests
 {
-    /// <summary>Servers, server groups and server rooms through PlatSettingProvider (issue 4).</summary>
+    /// <summary>Servers, server groups and server rooms through PlatSettingProvider.</summary>
     public class ServerTests
     {
         private static PlatSettingProvider P => PlatSettingProvider.Instance;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ServiceImp.Tests
 {
-    /// <summary>Service catalogue and deployment relations through PlatSettingProvider (issue 6).</summary>
+    /// <summary>Service catalogue and deployment relations through PlatSettingProvider.</summary>
     public class ServiceCatalogTests
     {
         static PlatSettingProvider P => PlatSettingProvider.Instance;
