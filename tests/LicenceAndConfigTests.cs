@@ -163,6 +163,7 @@ namespace ServiceImp.Tests
                 Assert.Equal(FileConfig().DataService.Default.GetPropertyValue(Cat), def.InitialCatalog);
                 Assert.Null(P.GetDatabaseConfig(Id, "nope", null));
                 Assert.Equal("bizpw", P.GetDatabaseConfigList(Id, "bizapp").Single().Password);
+                Assert.Throws<ArgumentException>(() => P.GetDatabaseConfigList(Id, "nope"));
                 Assert.Equal("127.0.0.1", P.GetDatabaseConfig(Id, "biz", "BizApp").DataSource);
                 Assert.Null(P.GetDatabaseConfig(Id, "default", "BizApp"));
 

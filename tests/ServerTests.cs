@@ -127,6 +127,7 @@ namespace ServiceImp.Tests
             Assert.Null(Col("F_PARENT_ID", "kc"));
             CacheManager<object>.Reset();
             Assert.True(P.DeleteServiceComputer(1, new[] { "p" }));
+            Assert.False(P.DeleteServiceComputer(1, new[] { "p" }));
             Assert.Equal(2, P.GetCurrentComputerCount(1));
         }
 
@@ -177,6 +178,7 @@ namespace ServiceImp.Tests
             Assert.Throws<CheckOerateException>(() => P.DeleteServerGroup(1, new[] { "g2", "g1" }));
             Assert.Equal(4, Db.Scalar<int>("SELECT COUNT(*) FROM T_TPM_SERVER_GROUP"));
             Assert.True(P.DeleteServerGroup(1, new[] { "'g2'" }));
+            Assert.False(P.DeleteServerGroup(1, new[] { "g2" }));
             CacheManager<object>.Reset();
             Assert.Null(P.GetServerGroup(1, "g2"));
             Assert.Equal(2, P.ListServerGroup(1).Count);

@@ -26,7 +26,7 @@ namespace ServiceImp.Tests
         public AppServiceKeys()
         {
             Db.Reset();
-            foreach (var k in new[] { new[] { Msg, "/bin/sleep", "$SERVICEPORT$" }, new[] { State, "state.exe", "-S" } })
+            foreach (var k in new[] { new[] { Msg, "/bin/sleep", "$SERVICEPORT$s" }, new[] { State, "state.exe", "-s" } })
                 using (var key = Registry.LocalMachine.CreateSubKey(Root + k[0])) { key.SetValue("Run", k[1]); key.SetValue("Param", k[2]); }
         }
 
@@ -51,7 +51,7 @@ namespace ServiceImp.Tests
         static void Pool(string rel, OperateFlag flag, long batch) => ServiceControlPoolProvider.Instance.Add(P, new ServiceControlPool { RelId = rel, OperateFlag = flag, TimeTickBatch = batch });
 
         static int[] Sleepers() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit))
-            .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline") == "/bin/sleep\u000030\u0000"; } catch (IOException) { return false; } }).Select(int.Parse).ToArray();
+            .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline") == "/bin/sleep\u000030s\u0000"; } catch (IOException) { return false; } }).Select(int.Parse).ToArray();
 
         int[] Started() => Sleepers().Except(before).ToArray();
 
@@ -70,7 +70,7 @@ namespace ServiceImp.Tests
             ConfigConstString.LocalMachineId = "m1";
             Db.Computer("m1", "M1", serverType: 0);
             Db.Computer("m2", "M2", consolPort: console.Port);
-            Db.Computer("m3", "M3", consolPort: ConsoleListener.FreePort());
+            Db.Computer("m3", "M3", ip: "localhost", consolPort: ConsoleListener.FreePort());
             Db.Service("sA", "cA");
             Db.Service("sL", "cL", licenseProductId: 7);
             Db.Service("sM", Msg, 1);
@@ -86,11 +86,11 @@ namespace ServiceImp.Tests
         {
             var msg = Assert.IsType<ImServerMessage>(Setup(true));
             Assert.IsType<ImServerState>(Svc(AppServiceKeys.State));
-            Assert.Equal(new[] { "/bin/sleep", "$SERVICEPORT$" }, new[] { msg.MemoryMappedAppServiceConfig.Run, msg.MemoryMappedAppServiceConfig.Param });
+            Assert.Equal(new[] { "/bin/sleep", "$SERVICEPORT$s" }, new[] { msg.MemoryMappedAppServiceConfig.Run, msg.MemoryMappedAppServiceConfig.Param });
             var got = new List<StatusBehave>();
             Answer(() => Started().Any(), () => { msg.ProcessId = Started()[0]; msg.Status = Up; });
             msg.DoOperationBehaveSync(Startup, "x", (o, s) => { Assert.Equal("x", o); got.Add(s); });
-            Assert.Contains("（" + Msg + "）:/bin/sleep 30", File.ReadAllText(Path.Combine(ConfigConstString.LogRoot, DateTime.Now.ToString("yyyyMMdd") + ".log")));
+            Assert.Contains("（" + Msg + "）:/bin/sleep 30s", File.ReadAllText(Path.Combine(ConfigConstString.LogRoot, DateTime.Now.ToString("yyyyMMdd") + ".log")));
             msg.DoOperationBehaveSync(Startup, null, (o, s) => got.Add(s));
             Assert.Single(Started());
             Answer(() => msg.Operation == NetRestart, () => msg.Status = Down);
@@ -111,9 +111,9 @@ namespace ServiceImp.Tests
             var p = SystemResourceProvider.Instance;
             Assert.Contains(Msg, p.GetRegistryServiceNames(P));
             var all = p.GetRegistryServiceDictionary(P);
-            Assert.Equal(new[] { Msg, "/bin/sleep", "30", "-S" }, new[] { all[Msg].ServiceCode, all[Msg].ServiceExeFilePath, all[Msg].ServiceBootArguments, all[AppServiceKeys.State].ServiceBootArguments });
+            Assert.Equal(new[] { Msg, "/bin/sleep", "30s", "-s" }, new[] { all[Msg].ServiceCode, all[Msg].ServiceExeFilePath, all[Msg].ServiceBootArguments, all[AppServiceKeys.State].ServiceBootArguments });
             var one = p.GetRegistryService(P, Msg.ToUpper());
-            Assert.Equal(new[] { "/bin/sleep", "$SERVICEPORT$" }, new[] { one.ServiceExeFilePath, one.ServiceBootArguments });
+            Assert.Equal(new[] { "/bin/sleep", "$SERVICEPORT$s" }, new[] { one.ServiceExeFilePath, one.ServiceBootArguments });
             Assert.Null(p.GetRegistryService(P, "none_d"));
         }
 
@@ -141,7 +141,10 @@ namespace ServiceImp.Tests
             Pool("rM", Stop, 2);
             Answer(() => msg.Operation == NetRestart, () => msg.Status = Down);
             Db.Exec("UPDATE T_TPM_REL_COMPUTER_SERVICE SET F_COMPUTER_ID='m3' WHERE F_REL_ID='rR'");
+            Db.Rel("rQ", "sR", "m2");
+            Pool("rQ", Start, 2);
             Assert.True(M.ProcessLocalNodoPool(P));
+            Assert.Equal(new[] { Notify, Notify }, console.Got);
             Assert.Equal(new[] { 1, 1, 3, 3 }, Pools(Stop, "rI", "rM").Concat(Runs("rI", "rM")));
             Assert.Equal(IISStatus.Stopped, Iis.Status("cI"));
 

@@ -16,7 +16,8 @@ namespace VALRELIO.Services.AccessGate.Common.Queueger
     /// </summary>
     public enum MsgType
     {
-        Information
+        Information,
+        Error
     }
 
     /// <summary>

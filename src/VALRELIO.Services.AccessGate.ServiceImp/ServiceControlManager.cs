@@ -86,31 +86,38 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                 switch (serviceStore.RelyType)
                                 {
                                     case RelyType.WindowsService:
-                                        ServiceController controller = new ServiceController(serviceStore.ServiceCode);
-                                        if (controller.CanStop && controller.Status != ServiceControllerStatus.Stopped)
-
+                                        using (ServiceController controller = new ServiceController(serviceStore.ServiceCode))
                                         {
-                                            controller.Stop();
-                                            /*
-                                             * 内存映射文件方式
-                                             * 
-                                             * 非服务型应用，将无法使用OnStart、OnStop之类的托管环境服务支持，所以此类应用将放弃对“关闭”命令的处理工作
-                                             * 
-                                             * 通过请求体信息组取得服务信息查找其内存映射文件名，进而打开共享缓存读取进程ID和缓存中的状态
-                                             * 如果打开进程失败的话，控制台将认为应用程序未启动
-                                             * 
-                                             * 如果进程打开成功，控制台将决定给应用程序缓存内写入停止消息(控制消息),应用程序收到后根据配置使用两种方式关闭自身．
-                                             * 　　１．直接调用Application的Shutdown方法让自己关闭(如果指定了Run="")
-                                             * 　　２．首先缓存设置为关闭中状态，进程等待5秒钟（如果指定了Run="***.exe"）控制台将在5秒钟后杀死指定名称的应用程序实例．
-                                             * 
-                                             * 
-                                             * 无论采用哪种方式关闭自身应用程序都要将进程ID置0并将缓存中的状态设置为关闭．
-                                             * 
-                                             * 如果停止应用程序时未能正确的关闭共享内存导致缓存中的状态依然是打开(非常规控制)控制台将检测最后的心跳时间，如果
-                                             * 此时间超过５分钟则认为应用程序并未监控其心跳，如果此时控制台的应用程序依然存活的，就杀死本应用程序的实例．
-                                             * 
-                                             */
-                                        }                                       
+                                            if (controller.CanStop && controller.Status != ServiceControllerStatus.Stopped)
+
+                                            {
+                                                controller.Stop();
+                                                controller.WaitForStatus(ServiceControllerStatus.Stopped, MemoryMappedService.OperationTimeout);
+                                                /*
+                                                 * 内存映射文件方式
+                                                 * 
+                                                 * 非服务型应用，将无法使用OnStart、OnStop之类的托管环境服务支持，所以此类应用将放弃对“关闭”命令的处理工作
+                                                 * 
+                                                 * 通过请求体信息组取得服务信息查找其内存映射文件名，进而打开共享缓存读取进程ID和缓存中的状态
+                                                 * 如果打开进程失败的话，控制台将认为应用程序未启动
+                                                 * 
+                                                 * 如果进程打开成功，控制台将决定给应用程序缓存内写入停止消息(控制消息),应用程序收到后根据配置使用两种方式关闭自身．
+                                                 * 　　１．直接调用Application的Shutdown方法让自己关闭(如果指定了Run="")
+                                                 * 　　２．首先缓存设置为关闭中状态，进程等待5秒钟（如果指定了Run="***.exe"）控制台将在5秒钟后杀死指定名称的应用程序实例．
+                                                 * 
+                                                 * 
+                                                 * 无论采用哪种方式关闭自身应用程序都要将进程ID置0并将缓存中的状态设置为关闭．
+                                                 * 
+                                                 * 如果停止应用程序时未能正确的关闭共享内存导致缓存中的状态依然是打开(非常规控制)控制台将检测最后的心跳时间，如果
+                                                 * 此时间超过５分钟则认为应用程序并未监控其心跳，如果此时控制台的应用程序依然存活的，就杀死本应用程序的实例．
+                                                 * 
+                                                 */
+                                            }                                       
+                                            else if (controller.Status != ServiceControllerStatus.Stopped)
+                                            {
+                                                throw new InvalidOperationException("服务不能接受停止命令:" + serviceStore.ServiceCode);
+                                            }
+                                        }
                                         break;
                                     case RelyType.Win32Service:
                                         if (!_memoryMappedServiceList[platId].ContainsKey(serviceStore.ServiceCode))
@@ -203,10 +210,12 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                                 switch (serviceStore.RelyType)
                                 {
                                     case RelyType.WindowsService:
-                                        var controller = new ServiceController(serviceStore.ServiceCode);
-                                        if (controller.Status != ServiceControllerStatus.Running)
+                                        using (var controller = new ServiceController(serviceStore.ServiceCode))
                                         {
-                                            controller.Start();
+                                            if (controller.Status != ServiceControllerStatus.Running)
+                                            {
+                                                controller.Start();
+                                            }
                                         }
                                         break;
                                     case RelyType.Win32Service:
@@ -272,16 +281,16 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                         }
                     }
                 });
-                try
+                foreach (KeyValuePair<string, int?> item in giveNotice)
                 {
-                    foreach (KeyValuePair<string, int?> item in giveNotice)
+                    try
                     {
                         HttpData.GetConsoleHandlerHtml(item.Key, item.Value, "OperaterType=ProcessLocalNodoPool&platId=" + platId);
                     }
-                }
-                catch (Exception)
-                {
-                    //do not worry .
+                    catch (Exception ex)
+                    {
+                        LoggingWrapper.Write(LogLevel.Warn, "通知远程控制台处理操作池时出现异常:" + item.Key, ex);
+                    }
                 }
             }
         }
@@ -605,7 +614,15 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <returns></returns>
         private Boolean ServiceIsExists(String serviceName)
         {
-            return ServiceController.GetServices().Any(service => service.ServiceName == serviceName);
+            var services = ServiceController.GetServices();
+            try
+            {
+                return services.Any(service => service.ServiceName == serviceName);
+            }
+            finally
+            {
+                Array.ForEach(services, service => service.Dispose());
+            }
         }
 
         /// <summary>
@@ -666,25 +683,27 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
                             return RunningStatus.Unknown;
                         }
 
-                        var controller = new ServiceController(serviceStore.ServiceCode);
-                        controller.Refresh();
-                        if (controller.Status == ServiceControllerStatus.Stopped ||
-                            controller.Status == ServiceControllerStatus.Paused ||
-                            controller.Status == ServiceControllerStatus.StopPending)
+                        using (var controller = new ServiceController(serviceStore.ServiceCode))
                         {
-                            result = RunningStatus.Down;
-                        }
+                            controller.Refresh();
+                            if (controller.Status == ServiceControllerStatus.Stopped ||
+                                controller.Status == ServiceControllerStatus.Paused ||
+                                controller.Status == ServiceControllerStatus.StopPending)
+                            {
+                                result = RunningStatus.Down;
+                            }
 
-                        if (controller.Status == ServiceControllerStatus.Running ||
-                            controller.Status == ServiceControllerStatus.ContinuePending ||
-                            controller.Status == ServiceControllerStatus.StartPending)
-                        {
-                            result = RunningStatus.UP;
-                        }
+                            if (controller.Status == ServiceControllerStatus.Running ||
+                                controller.Status == ServiceControllerStatus.ContinuePending ||
+                                controller.Status == ServiceControllerStatus.StartPending)
+                            {
+                                result = RunningStatus.UP;
+                            }
 
-                        if (controller.Status == ServiceControllerStatus.PausePending)
-                        {
-                            result = RunningStatus.None;
+                            if (controller.Status == ServiceControllerStatus.PausePending)
+                            {
+                                result = RunningStatus.None;
+                            }
                         }
 
                         break;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using VALRELIO.Services.AccessGate.ServiceInterface;
 using VALRELIO.Services.AccessGate.Common;
 using System.Xml;
@@ -73,11 +74,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
         /// <returns></returns>
         private string replaceServicePort(int platId, string serviceCode, string s)
         {
-            var cs = s.ToUpper();
-            if (cs.Contains("$SERVICEPORT$"))
+            var cs = s;
+            if (cs.IndexOf("$SERVICEPORT$", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 var endpoint = PlatSettingProvider.Instance.GetServiceAddrByServiceCode(platId, serviceCode, 0);
-                cs = cs.Replace("$SERVICEPORT$", endpoint[0].Port.ToString());
+                cs = Regex.Replace(cs, Regex.Escape("$SERVICEPORT$"), endpoint[0].Port.ToString(), RegexOptions.IgnoreCase);
             }
             return cs;
         }
@@ -341,6 +342,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             //获取产品执行路径
             var valrelioAppList = GetLocalValrelioApp(platId);
             var valrelioApp = valrelioAppList.FirstOrDefault(a => a.Name.Equals(appName, StringComparison.CurrentCultureIgnoreCase));
+            ArgumentHelper.AssertIsTrue(valrelioApp != null, "未找到本地产品:" + appName);
             string filePath = valrelioApp.InstallPath.TrimEnd('\\');
             return new ValrelioAppDataSource(Path.Combine(filePath, valrelioApp.BizPath.TrimStart('\\'), valrelioApp.BizConfigPath));
         }

@@ -69,9 +69,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp
             {
                 throw new Exception("Ping Ip地址不能为空");
             }
-            var ping = new Ping();
-            var reply = ping.Send(ipAddress);
-            return reply.Status;
+            using (var ping = new Ping())
+            {
+                var reply = ping.Send(ipAddress);
+                return reply.Status;
+            }
         }
     }
 }

@@ -46,7 +46,7 @@ namespace VALRELIO.Services.GSqlWraper
         }
 
         /// <summary>
-        /// 把数据库值转换为 T（含可空类型），null/DBNull 时返回默认值
+        /// 把数据库值转换为 T（含可空类型与枚举），null/DBNull 时返回默认值
         /// </summary>
         internal static T ConvertTo<T>(object value, T defaultValue)
         {
@@ -55,7 +55,7 @@ namespace VALRELIO.Services.GSqlWraper
                 return defaultValue;
             }
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            return (T)Convert.ChangeType(value, type);
+            return (T)(type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type));
         }
     }
 }

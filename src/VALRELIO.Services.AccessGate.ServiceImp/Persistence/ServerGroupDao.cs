@@ -124,7 +124,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                 {
                     for (var i = 0; i < serverGroupId.Length; i++)
                         a.AddWithValue("F_GROUP_ID" + i, serverGroupId[i] == null ? null : serverGroupId[i].Trim('\''));
-                }, dataSourceName: Utility.GetDataSourceKey(platId)) >= -1;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) > 0;
         }
         public static bool SaveServerGroup(int platId, string serverId, string groupId, string parentId)
         {

@@ -429,7 +429,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.Persistence
                     {
                         a.AddWithValue(names[i], computerId[i]?.Trim('\''));
                     }
-                }, dataSourceName: Utility.GetDataSourceKey(platId)) >= -1;
+                }, dataSourceName: Utility.GetDataSourceKey(platId)) > 0;
         }
 
 

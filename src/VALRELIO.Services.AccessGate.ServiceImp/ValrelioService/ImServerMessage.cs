@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using VALRELIO.Services.AccessGate.Common;
 using VALRELIO.Services.AccessGate.Common.MemoryMappedFileService;
 using VALRELIO.Services.AccessGate.Common.Queueger;
@@ -32,11 +33,11 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.ValrelioService
                 }
             }
 
-            string param = MemoryMappedAppServiceConfig.Param.ToUpper();
-            if (param.Contains("$SERVICEPORT$"))
+            string param = MemoryMappedAppServiceConfig.Param;
+            if (param.IndexOf("$SERVICEPORT$", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                param = param.Replace("$SERVICEPORT$",
-                    PlatSettingProvider.Instance.GetServiceAddrByServiceCode(PlatId, MemoryMappedAppServiceConfig.Name, 0)[0].Port.ToString());
+                param = Regex.Replace(param, Regex.Escape("$SERVICEPORT$"),
+                    PlatSettingProvider.Instance.GetServiceAddrByServiceCode(PlatId, MemoryMappedAppServiceConfig.Name, 0)[0].Port.ToString(), RegexOptions.IgnoreCase);
             }
             var process = new Process
                               {
@@ -58,7 +59,7 @@ namespace VALRELIO.Services.AccessGate.ServiceImp.ValrelioService
             else
             {
                 logQueueger.Write("启动服务进程失败（" + ServiceName + "）:" + process.StartInfo.FileName +
-                                  " " + process.StartInfo.Arguments, MsgType.Information);
+                                  " " + process.StartInfo.Arguments, MsgType.Error);
             }
         }
 
